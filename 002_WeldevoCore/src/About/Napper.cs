@@ -194,4 +194,6 @@ public sealed class Napper
     public const double CalmAfter = 60;
 }
 
+#if REPEATED_COPY // a repeat of the type in Changelog.cs; left out of the build
 public enum ChangeKind { New, Improved, Fixed }
+#endif

@@ -185,12 +185,12 @@ public sealed record DictationConfig
 
             Vad = new VadSettings(
                 Threshold: vad.GetProperty("threshold").GetDouble(),
-                MinGapSec: vad.GetProperty("min_gap_s").GetDouble(),
-                MinGroupSec: vad.GetProperty("min_group_s").GetDouble(),
-                MaxGroupSec: vad.GetProperty("max_group_s").GetDouble(),
-                PadSec: vad.GetProperty("pad_s").GetDouble(),
-                ChunkSec: vad.TryGetProperty("chunk_s", out var c) ? c.GetDouble() : null,
-                SplitSpeechSec: vad.TryGetProperty("split_speech_s", out var sp) ? sp.GetDouble() : null),
+                MinGapSeconds: vad.GetProperty("min_gap_s").GetDouble(),
+                MinGroupSeconds: vad.GetProperty("min_group_s").GetDouble(),
+                MaxGroupSeconds: vad.GetProperty("max_group_s").GetDouble(),
+                PadSeconds: vad.GetProperty("pad_s").GetDouble(),
+                ChunkSeconds: vad.TryGetProperty("chunk_s", out var c) ? c.GetDouble() : null,
+                SplitSpeechSeconds: vad.TryGetProperty("split_speech_s", out var sp) ? sp.GetDouble() : null),
 
             PasteDelayMs = root.GetProperty("paste_delay_ms").GetInt32(),
             KeepTakes = root.GetProperty("keep_takes").GetInt32(),

@@ -57,6 +57,7 @@ public static class AsrRequest
     }
 }
 
+#if REPEATED_COPY // a repeat of the type in RewriteRequest.cs; left out of the build
 /// <summary>
 /// The cleanup request, and the checks that decide whether its answer is used.
 ///
@@ -128,3 +129,4 @@ public static class RewriteRequest
         return SpokenLanguage.LooksTranslatedFromOther(raw, cleaned);
     }
 }
+#endif

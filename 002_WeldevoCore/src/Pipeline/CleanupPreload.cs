@@ -8,7 +8,6 @@
  */
 using System.Text.Json.Nodes;
 using Weldevo.Core.Llm;
-using Weldevo.Core.Takes;
 
 namespace Weldevo.Core.Pipeline;
 
@@ -198,7 +197,7 @@ public sealed class CleanupPreload : IAsyncDisposable
         // Awaiting _server rethrows a failed or cancelled start, and each case is logged.
         try { await (await _server.ConfigureAwait(false)).DisposeAsync().ConfigureAwait(false); }
         catch (OperationCanceledException) { _take.Log("llm preload dropped at the end key, therefore not that soon"); }
-        catch (LlamaServerException ex) when (ex.Failure.Reason == ServerExitReason.CouldNotStart) { _take.Log("llm preload dropped at the end key, therefore not that soon, the server never started"); }
+        catch (LlamaServerException ex) when (ex.Failure.Reason == FailureReason.ModelLoadFailed) { _take.Log("llm preload dropped at the end key, therefore not that soon, the server never started"); }
         catch (LlamaServerException ex) { _take.Log($"llm preload dropped at the end key, therefore not that soon ({ex.Failure.Reason})"); }
         _cts.Dispose();
         // Awaited last so the warm-up loop has ended before disposal completes.

@@ -458,9 +458,9 @@ public sealed class DictationController
             catch (Exception ex) { take.Log("live vad unavailable: " + ex.Message); }
         }
         // Preloading happens only when every model is present and a plan delegate exists;
-        // otherwise the plan is Nothing and no cleanup server starts early.
-        StartPlan plan = _s.Models.AllReady() && _s.Plan is { } decide ? decide() : StartPlan.Nothing;
-        if (plan != StartPlan.Nothing)
+        // otherwise the plan is AfterEndKey and no cleanup server starts early.
+        StartPlan plan = _s.Models.AllReady() && _s.Plan is { } decide ? decide() : StartPlan.AfterEndKey;
+        if (plan != StartPlan.AfterEndKey)
         {
             take.Log(plan == StartPlan.BothOnGpu
                 ? "both models on the GPU: loading the cleanup model at the start key"

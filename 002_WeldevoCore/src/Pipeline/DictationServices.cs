@@ -1,10 +1,5 @@
 using Weldevo.Core.Models;
 using Weldevo.Core.Llm;
-using Weldevo.Core.Prewarm;
-using Weldevo.Core.Recording;
-using Weldevo.Core.Takes;
-using Weldevo.Core.Transcription;
-using Weldevo.Core.Utils;
 
 namespace Weldevo.Core.Pipeline;
 

@@ -127,7 +127,7 @@ public sealed class FirstRunPrep
             return
             (
                 new ServerRequest(ServerRole.Asr, 8192, false),
-                AsrRequest.Build(prompt: null, Audio.WavFile.BuildPipeline(sample), 2.0),
+                AsrRequest.Build(context: null, Audio.WavFile.BuildPipeline(sample), 2.0),
                 AsrRequest.Timeout(2.0)
             );
         }

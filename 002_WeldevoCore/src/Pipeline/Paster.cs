@@ -40,7 +40,7 @@ public sealed class Paster(
             case var r:
                 // Any result other than Sent counts as failure, and only TargetElevated gets its
                 // own error kind.
-                Fail(r == PasteKeyResult.TargetElevated ? ErrorKind.TargetElevated : ErrorKind.ClipboardFailed);
+                Fail(r == PasteKeyResult.TargetElevated ? ErrorKind.PasteBlockedElevated : ErrorKind.PasteFailed);
                 return false;
         }
 

@@ -66,7 +66,7 @@ public sealed class SequenceMatcher
         return (besti, bestj, bestsize);
     }
 
-    public IReadOnlyList<(int, int, int)> GetMatchingBlocks()
+    public IReadOnlyList<(int A, int B, int Size)> GetMatchingBlocks()
     {
         if (_matchingBlocks is not null) return _matchingBlocks;
         int la = _a.Length, lb = _b.Length;
