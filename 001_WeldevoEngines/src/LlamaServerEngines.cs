@@ -10,7 +10,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using Weldevo.Audio;
+using Weldevo.Core.Audio;
 using Onnx = Microsoft.ML.OnnxRuntime;
 
 namespace Weldevo.Engines;

@@ -28,6 +28,8 @@ public partial class App
         // Without the job object a crash can leave llama-server running; startup continues anyway.
         if (!ChildProcessGuard.Enable())
             Log("job object not available: llama-server may outlive a crash");
+        // Taken before anything writes the settings file (autostart default, preset words below).
+        var firstRun = !File.Exists(_paths.SettingsFile);
         _settings = AppSettings.Load(_paths.SettingsFile);
         MoveSettingsFromOldName();
         AutostartByDefault();
@@ -42,7 +44,7 @@ public partial class App
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log("saving settings failed: " + e.Message); }
         }
         // 文件不存在 = 首次启动：把安装器（或命令行）带来的语言定下来
-        if (!File.Exists(_paths.SettingsFile))
+        if (firstRun)
         {
             Ui.Use(null);
             // The installer or command-line language is kept only if it is one of the five known
@@ -77,11 +79,11 @@ public partial class App
         // 识别引擎放哪：设置里指定了就听它，没指定按显卡档次走
         var hw = AssessHardware();
         var tier = hw.Tier;
-        // AsrOnCpu true forces Split, false forces Resident, and unset leaves the choice to
+        // AsrOnCpu true forces AsrOnCpu, false forces BothOnGpu, and unset leaves the choice to
         // serverKind.
-        var forced = _settings.AsrOnCpu is { } cpu ? cpu ? StartPlan.Split : StartPlan.Resident : (StartPlan?)null;
+        var forced = _settings.AsrOnCpu is { } cpu ? cpu ? StartPlan.AsrOnCpu : StartPlan.BothOnGpu : (StartPlan?)null;
         Log("models at the start key: " + (forced is { } f ? $"{f} (settings.json)"
-            : tier <= HardwareTier.LowEnd ? "by the video memory free at each start key"
+            : tier >= HardwareTier.Usable ? "by the video memory free at each start key"
             : "as 2.3.0 (recognition on the GPU)"));
         _vad = new SileroVadModel(_models.PathOf(ModelRoles.Vad));
         _cuda = new CudaService(_paths, Log, Dispatcher);
@@ -111,7 +113,7 @@ public partial class App
         _overlay = new OverlayWindow(Bindings, () => _controller?.ListeningAudio)
             { CancelKey = () => _settings.CancelKey.ToBinding(), OpenStats = OpenStats };
         _tray = new(
-            mode => Run(c => c.RedoLastAsync(mode, oldInsertion: true)),
+            mode => Run(c => c.RedoLastAsync(mode, copy: true)),
             RedoKey, () => OpenWelcome(), OpenVersionHistory, OpenStats, OpenSettings,
             () => Process.Start(new ProcessStartInfo(_paths.DataDir) { UseShellExecute = true }),
             () => _ = ExitAsync(),
@@ -137,11 +139,11 @@ public partial class App
         Func<StartPlan> serverKind = () =>
         {
             if (forced is { } plan) return plan;
-            // Above LowEnd, recognition stays resident. At LowEnd or below with a fixed residency,
-            // LowEnd splits and lower tiers stay resident.
-            if (tier > HardwareTier.LowEnd) return StartPlan.Resident;
-            if (_settings.Residency != ResidencyMode.Auto)
-                return tier == HardwareTier.LowEnd ? StartPlan.Split : StartPlan.Resident;
+            // Above Usable (HardwareTier is declared best first), recognition stays resident. At
+            // Usable or below with a fixed residency, Usable splits and lower tiers stay resident.
+            if (tier < HardwareTier.Usable) return StartPlan.BothOnGpu;
+            if (_settings.Residency != ResidencyMode.OnDemand)
+                return tier == HardwareTier.Usable ? StartPlan.AsrOnCpu : StartPlan.BothOnGpu;
             long? freeMiB = null;
             try { freeMiB = hw.Gpu is { } g ? HardwareProbe.FreeVideoMemoryBytes(g) / 1048576 : null; }
             catch (Exception e) when (e is not OutOfMemoryException) { Log("free video memory: " + e.Message); }
@@ -171,10 +173,10 @@ public partial class App
         _hotkeys.Pressed += mode => Run(c => c.PressAsync(mode));
         _hotkeys.CancelPressed += () => Run(c => c.CancelAsync());
         // 听写进行中才让取消键生效
-        _controller.PhaseChanged += phase => _hotkeys.CancelArmed = phase != DictationPhase.Idle;
+        _controller.PhaseChanged += phase => _hotkeys?.CancelArmed = phase != DictationPhase.Idle;
         _hotkeys.RedoPressed += mode =>
         {
-            Run(c => c.RedoLastAsync(mode, oldInsertion: false));
+            Run(c => c.RedoLastAsync(mode, copy: false));
             // 记下用过重做键
             Dispatcher.BeginInvoke(() => { if (!_settings.RedoUsed) { _settings.RedoUsed = true; ((ISettingsHost)this).Save(); } });
         };

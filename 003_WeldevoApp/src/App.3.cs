@@ -50,7 +50,7 @@ public partial class App
         if (_hotkeys is not null) _hotkeyFailures = _hotkeys.Register(Bindings());
     }
 
-    (bool saved, IReadOnlyDictionary<DictationMode, int> failures) ISettingsHost.TryHotkeys(Dictionary<DictationMode, HotkeySetting> next, IReadOnlyCollection<DictationMode> changed)
+    (bool Ok, IReadOnlyDictionary<DictationMode, int> Failures) ISettingsHost.TryHotkeys(Dictionary<DictationMode, HotkeySetting> next, IReadOnlyCollection<DictationMode> changed)
     {
         if (_hotkeys is null) return (false, NoFailures);
         // The new set is registered as a trial. If any changed mode fails, the saved set is
@@ -106,7 +106,7 @@ public partial class App
             // becomes pending, Q stays in use, and R's download starts.
             m.PendingKey = key; _settings.CleanupPending = key; _settings.Save(_paths.SettingsFile);
             Log($"cleanup model: {key} pending (chosen in the settings); {m.CleanupKey} stays in use until it is in");
-            await _downloads!.CleanupChangedAsync(startDownload: true);
+            await _downloads!.CleanupChangedAsync(announce: true);
         }
         else
         {
@@ -117,10 +117,10 @@ public partial class App
             m.CleanupKey = key;
             Log($"cleanup model: {key} (chosen in the settings)");
             // The cleanup server is released only when the model actually changes.
-            if (switchingEngine && _resident is { } r) await Task.Run(() => r.ReleaseAsync(ServerRole.Cleanup));
+            if (switchingEngine && _resident is { } r) await Task.Run(() => r.ReleaseAsync(ServerRole.Llm));
             // Picking the model that was already pending doesn't restart its download (given.Key
             // equals key).
-            await _downloads!.CleanupChangedAsync(startDownload: given?.Key != key);
+            await _downloads!.CleanupChangedAsync(announce: given?.Key != key);
             _prep?.Kick();
         }
         // 原先挂起的那个没用上：删掉它的半截下载

@@ -122,6 +122,13 @@ public partial class App : Application, ISettingsHost
             Shutdown(code);
             return;
         }
+        // --export-strings=<file> writes UiExport's dump of every UI text and exits (UiExport's note).
+        if (e.Args.FirstOrDefault(a => a.StartsWith("--export-strings=", StringComparison.OrdinalIgnoreCase)) is { } export)
+        {
+            File.WriteAllText(export["--export-strings=".Length..].Trim('"'), UiExport.ToJson());
+            Shutdown();
+            return;
+        }
 
         // 单实例：再开一个就叫回正在跑的那个（主窗口）
         _single = new System.Threading.Mutex(true, @"Local\Weldevo.SingleInstance" + Instance, out var first);
@@ -272,7 +279,7 @@ public partial class App : Application, ISettingsHost
     {
         // Only transcribing and refining statuses trigger the check. _cudaHintShown is set only
         // once AsrIsCuda reports true, so until then each such status asks again.
-        if (status is not (DictationStatus.Transcribing or DictationStatus.Refining)) return;
+        if (status is not (DictationStatus.Recognizing or DictationStatus.Cleaning)) return;
         if (_cudaHintShown || _servers is not { } servers) return;
         // The query runs on the dispatcher, so the flag and the tray are used from the UI thread.
         _ = Dispatcher.InvokeAsync(async () =>
@@ -300,7 +307,7 @@ public partial class App : Application, ISettingsHost
         {
             Log("hardware probe failed: " + e.Message);
             // 探测挂了：当作高端机，走 Vulkan
-            return new(HardwareTier.HighEnd, null, GpuBackend.Vulkan, false);
+            return new(HardwareTier.Recommended, null, GpuBackend.Vulkan, false);
         }
     }
 
@@ -446,7 +453,7 @@ public partial class App : Application, ISettingsHost
                     // The status left by the failed action is cleared before the error is shown; a
                     // failure while reporting is only logged.
                     _sink?.ClearStatus();
-                    _sink?.ReportError(new(ErrorKind.ActionFailed, Detail: e.Message));
+                    _sink?.ReportError(new(ErrorKind.Unexpected, Detail: e.Message));
                 }
                 catch (Exception again) { Log("action failed, and so did its notice: " + again.Message); }
             }
@@ -488,8 +495,8 @@ public partial class App : Application, ISettingsHost
         s.ChineseOutput ?? s.RecognitionLanguage switch
         {
             RecognitionLanguage.Cantonese => ChineseScript.HongKong,
-            RecognitionLanguage.Taiwanese => ChineseScript.Traditional,
-            _ => Ui.Current == Ui.Lang.ZhHant ? ChineseScript.Traditional : ChineseScript.Auto,
+            RecognitionLanguage.ChineseTraditional => ChineseScript.Traditional,
+            _ => Ui.Current == Ui.Lang.ZhHant ? ChineseScript.Traditional : ChineseScript.AsRecognized,
         };
 
     /// <summary>
@@ -510,9 +517,9 @@ public partial class App : Application, ISettingsHost
     private ScriptConverter? ChineseConverter()
     {
         // Example: no choice and Cantonese recognition gives HongKong. No choice, another language
-        // and a Simplified UI gives Auto, so null is returned and the text is left as recognized.
+        // and a Simplified UI gives AsRecognized, so null is returned and the text is left as recognized.
         var script = EffectiveChineseOutput(_settings);
-        if (script == ChineseScript.Auto) return null;   // 不转换
+        if (script == ChineseScript.AsRecognized) return null;   // 不转换
         // The getter is handed to the controller, whose actions run on thread-pool tasks through
         // Run, so cache access is locked.
         lock (_converters)
@@ -655,7 +662,7 @@ public partial class App : Application, ISettingsHost
     {
         // Matches cleanup or server failures caused by running out of video memory. Other notices
         // pass through unchanged with no click action.
-        var outOfMemory = error is { Kind: ErrorKind.CleanupFailed or ErrorKind.ServerFailed, Failure.Reason: FailureReason.OutOfVideoMemory };
+        var outOfMemory = error is { Kind: ErrorKind.CleanupFailed or ErrorKind.RecognitionFailed, Failure.Reason: FailureReason.OutOfMemory };
         if (outOfMemory && _communityReachable && CommunityAlternative() is not null)
             return (notice with { Body = notice.Body + "\n" + Ui.Text("CommunityHint") }, OpenModelSettings);
         return (notice, null);

@@ -45,4 +45,11 @@ internal interface ISettingsHost
     void Log(string message);
 
     void OpenVersionHistory();
+
+    void CancelKeyChanged();
+    void AppearanceChanged();
+    CudaService? Cuda { get; }
+    UpdateService? Updates { get; }
+    HardwareSurveyService? Survey { get; }
+    Task UpgradeAsync();
 }

@@ -7,6 +7,7 @@
  * do, so the tile can refresh. With no catalog, values come out as zero and the ladder and notes
  * as null.
  */
+using System.IO;
 using System.Text.Json;
 using Weldevo.Core.Pipeline;
 using Weldevo.Core.Stats;
@@ -130,11 +131,11 @@ public sealed class InputStatsKeeper
 
         // A recap is heard first; a milestone reached the same day is left out.
         DateTime now = at ?? DateTime.Now;
-        // The callback values any date range in coins, whatever the chosen ladder's unit. The
+        // The callback values any date range in words, whatever the chosen ladder's unit. The
         // dirty flag means the schedule changed recap state, which is saved even when no recap is
         // due.
         Recap? year = RecapSchedule.Due(Data.Recaps, now, Data.Log.FirstDay(), (from, to) =>
-            Equivalence.Value(Data.Log.Total(from, to).Tally, TallyUnit.Coins, catalog), out bool dirty);
+            Equivalence.Value(Data.Log.Total(from, to).Tally, TallyUnit.Word, catalog), out bool dirty);
         if (dirty) Save();
         if (year is not null)
         {
@@ -143,8 +144,8 @@ public sealed class InputStatsKeeper
             StatsDay day = Data.Log.Total(year.From, year.To);
             string coins = Count(Equivalence.Value(day.Tally, ladder.Unit, catalog), ladder.Unit);
             string saved = Duration(TimeSaved.Seconds(day.Tally, day.Seconds, catalog));
-            // Every kind other than Year is worded as an anniversary.
-            return year.Kind is not RecapKind.Year
+            // Every kind other than YearEnd is worded as an anniversary.
+            return year.Kind is not RecapKind.YearEnd
                 ? Ui.Text("RecapAnniversary", year.Number.ToString(System.Globalization.CultureInfo.InvariantCulture), coins, saved)
                 : Ui.Text("RecapYear", year.Number.ToString(System.Globalization.CultureInfo.InvariantCulture), coins, saved);
         }

@@ -10,6 +10,7 @@
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.Net.Http;
 using System.Reflection;
 using System.Windows.Threading;
@@ -352,7 +353,7 @@ public sealed class ModelDownloadService
         _ = WatchSpeedAsync(source, ct);
 
         // Outcomes map to states: a finished fetch gives Done, a cancellation gives Paused, a
-        // DownloadFailedException gives Failed with the hash flag and FailedEvent, and any other
+        // ModelDownloadException gives Failed with the hash flag and FailedEvent, and any other
         // exception gives Failed with the full exception logged.
         _running = Task.Run(async () =>
         {
@@ -366,15 +367,15 @@ public sealed class ModelDownloadService
                 Raise(AsrBecameReady);
                 Raise(Completed);
             }
-            catch (DownloadCancelledException)
+            catch (OperationCanceledException)
             {
                 // Both Pause and a source switch end here. The state stays Paused until StartFrom
                 // sets Downloading again.
                 Finish(DownloadState.Paused, null, false);
             }
-            catch (DownloadFailedException failed)
+            catch (ModelDownloadException failed)
             {
-                Finish(DownloadState.Failed, failed.Message, failed.Kind == DownloadFailedException.Cause.HashMismatch);
+                Finish(DownloadState.Failed, failed.Message, failed.HashMismatch);
 
                 _log("download: failed - " + failed.Message);
                 Raise(FailedEvent);
@@ -452,9 +453,9 @@ public sealed class ModelDownloadService
 
                 DownloadProgress? p = Progress;
 
-                // Preparing and restarting phases reset the watch, so setup time is never judged
+                // Connecting and retrying phases reset the watch, so setup time is never judged
                 // as a stall.
-                bool idle = p is null || p.Phase is DownloadPhase.Preparing or DownloadPhase.Restarting;
+                bool idle = p is null || p.Phase is DownloadPhase.Connecting or DownloadPhase.Retrying;
 
                 if (idle)
                 {

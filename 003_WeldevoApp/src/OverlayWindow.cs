@@ -162,7 +162,7 @@ public partial class OverlayWindow : Window
     /// <summary>
     /// The mode last shown, used when ShowStatus is called without one.
     /// </summary>
-    private DictationMode _mode = DictationMode.Polish;
+    private DictationMode _mode = DictationMode.Clean;
     /// <summary>
     /// Compared by the FadeOut completion handler; a mismatch means a newer state or hide has
     /// happened since the fade began.
@@ -279,7 +279,7 @@ public partial class OverlayWindow : Window
     public void ShowHeard(string text)
     {
         // Partials arriving after the pill has moved on, or while it is hidden, are dropped.
-        if (_status != DictationStatus.Recording || !IsVisible)
+        if (_status != DictationStatus.Listening || !IsVisible)
             return;
         // Colours are taken from the theme only when the card first appears; later partials in the
         // same recording keep them.
@@ -350,27 +350,27 @@ public partial class OverlayWindow : Window
 
     // MARK: States
 
-    /// Shows a status with the mode it implies: polishing reads as Polish, and pasting after Clean
+    /// Shows a status with the mode it implies: cleaning reads as Clean, and a verbatim check after Raw
     /// as Verbatim; otherwise the last mode shown.
     public void ShowStatus(DictationStatus status) =>
         ShowStatus(
             status,
             (status, _mode) switch
             {
-                (DictationStatus.Polishing, _) => DictationMode.Polish,
-                (DictationStatus.Pasting, DictationMode.Clean) => DictationMode.Verbatim,
+                (DictationStatus.Cleaning, _) => DictationMode.Clean,
+                (DictationStatus.CleaningVerbatim, DictationMode.Raw) => DictationMode.Verbatim,
                 _ => _mode,
             }
         );
 
     /// <summary>
-    /// The Recording branch leaves _mode untouched; every other status records the mode for the
+    /// The Listening branch leaves _mode untouched; every other status records the mode for the
     /// next single-argument call.
     /// </summary>
     public void ShowStatus(DictationStatus status, DictationMode mode)
     {
         var p = Begin();
-        if (status == DictationStatus.Recording)
+        if (status == DictationStatus.Listening)
         {
             // Entering recording zeroes the working time and restarts the listening clock from
             // 0:00.
@@ -384,8 +384,8 @@ public partial class OverlayWindow : Window
         else
         {
             // The working stopwatch restarts only when coming from idle or recording, so moving
-            // from Transcribing to Polishing to Pasting keeps one running total.
-            if (_status is null or DictationStatus.Recording)
+            // from Recognizing to Cleaning to CleaningVerbatim keeps one running total.
+            if (_status is null or DictationStatus.Listening)
                 _working.Restart();
             // _status is set after the check above, because the check depends on the previous
             // value.
@@ -584,8 +584,8 @@ public partial class OverlayWindow : Window
     /// it would work. Skipped when that mode has no key or no redo binding.
     private void ShowRedoTip(DictationMode pasted)
     {
-        // Clean points to Polish; Polish and Verbatim both point to Clean.
-        var other = pasted == DictationMode.Clean ? DictationMode.Polish : DictationMode.Clean;
+        // Raw points to Clean; Clean and Verbatim both point to Raw.
+        var other = pasted == DictationMode.Raw ? DictationMode.Clean : DictationMode.Raw;
         // Without a binding for that mode, or with no redo key on it, the pasted pill simply
         // fades.
         if (!_keys().TryGetValue(other, out var key) || key.Redo is not { } confirm)
@@ -723,7 +723,7 @@ public partial class OverlayWindow : Window
         // gets no left gap.
         var keys = _keys();
         var first = true;
-        foreach (var mode in new[] { DictationMode.Verbatim, DictationMode.Polish, DictationMode.Clean })
+        foreach (var mode in new[] { DictationMode.Verbatim, DictationMode.Clean, DictationMode.Raw })
         {
             if (!keys.TryGetValue(mode, out var key))
                 continue;
@@ -780,18 +780,18 @@ public partial class OverlayWindow : Window
             }
         );
 
-        // Clean shows only the recognize step; the other modes add where the words go next.
+        // Raw shows only the recognize step; the other modes add where the words go next.
         var steps = new List<string> { Ui.OverlayStepRecognize };
-        // The second step is OverlayStepVerbatim when pasting, or for Verbatim outside Polishing,
-        // and OverlayStepClean otherwise. Example: Polish while Polishing gives [recognize,
-        // OverlayStepClean]; any non-Clean mode while Pasting gives [recognize,
+        // The second step is OverlayStepVerbatim in the verbatim check, or for Verbatim outside Cleaning,
+        // and OverlayStepClean otherwise. Example: Clean while Cleaning gives [recognize,
+        // OverlayStepClean]; any non-Raw mode while CleaningVerbatim gives [recognize,
         // OverlayStepVerbatim].
-        if (mode != DictationMode.Clean)
-            steps.Add(status == DictationStatus.Pasting || (mode == DictationMode.Verbatim && status != DictationStatus.Polishing) ? Ui.OverlayStepVerbatim : Ui.OverlayStepClean);
-        // Transcribing keeps the first step current; later statuses tick it and make the second
-        // current. With Clean's single step, Math.Min(1, 0) keeps recognize current in every
+        if (mode != DictationMode.Raw)
+            steps.Add(status == DictationStatus.CleaningVerbatim || (mode == DictationMode.Verbatim && status != DictationStatus.Cleaning) ? Ui.OverlayStepVerbatim : Ui.OverlayStepClean);
+        // Recognizing keeps the first step current; later statuses tick it and make the second
+        // current. With Raw's single step, Math.Min(1, 0) keeps recognize current in every
         // status.
-        var doneCount = status == DictationStatus.Transcribing ? 0 : Math.Min(1, steps.Count - 1);
+        var doneCount = status == DictationStatus.Recognizing ? 0 : Math.Min(1, steps.Count - 1);
 
         for (var i = 0; i < steps.Count; i++)
         {
@@ -925,7 +925,7 @@ public partial class OverlayWindow : Window
     /// </summary>
     private void Tick()
     {
-        if (_status == DictationStatus.Recording)
+        if (_status == DictationStatus.Listening)
         {
             if (_clock != null)
             {

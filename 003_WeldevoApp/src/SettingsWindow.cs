@@ -150,8 +150,8 @@ public partial class SettingsWindow : Window
 
     // None = follow the interface's own language (Chinese when the interface is Chinese).
     private static readonly ChineseScript?[] Scripts =
-        [null, ChineseScript.AsRecognized, ChineseScript.SimplifiedMainland, ChineseScript.TraditionalMainland,
-            ChineseScript.TraditionalTaiwan, ChineseScript.TraditionalHongKong];
+        [null, ChineseScript.AsRecognized, ChineseScript.Simplified, ChineseScript.Traditional,
+            ChineseScript.Taiwan, ChineseScript.HongKong];
 
     /// <summary>
     /// Filled by AssessAsync once the background probe returns. Until then it is null, and no
@@ -311,8 +311,8 @@ public partial class SettingsWindow : Window
         }
         AutoUpdateBox.IsChecked = _host.Settings.AutoCheckUpdates;
         // The auto-check card is hidden both when there is no update service and when its stage is
-        // Unavailable.
-        AutoUpdateCard.Visibility = _host.Updates is { Stage: not UpdateStage.Unavailable }
+        // Idle.
+        AutoUpdateCard.Visibility = _host.Updates is { Stage: not UpdateStage.Idle }
             ? Visibility.Visible : Visibility.Collapsed;
         SurveyBox.IsChecked = _host.Settings.HardwareSurvey;
         // The survey opt-in card appears only when the host has a survey service.
@@ -330,12 +330,12 @@ public partial class SettingsWindow : Window
 
     /// <summary>
     /// Redraws the whole update card from the service's current stage, treating a missing service
-    /// as Unavailable.
+    /// as Idle.
     /// </summary>
     private void ShowUpdate()
     {
         UpdateService? updates = _host.Updates;
-        UpdateStage stage = updates?.Stage ?? UpdateStage.Unavailable;
+        UpdateStage stage = updates?.Stage ?? UpdateStage.Idle;
         string? version = updates?.Latest?.Manifest.Version;
 
         // Failed and AdminDenied keep the status line of Available, naming the version and the
@@ -343,11 +343,10 @@ public partial class SettingsWindow : Window
         // Progress formatted with P0, so 0.42 reads as 42 percent.
         UpdateStatus.Text = stage switch
         {
-            UpdateStage.Unavailable => Ui.Text("UpdDev"),
+            UpdateStage.Idle => Ui.Text("UpdDev"),
             UpdateStage.Checking => Ui.Text("UpdChecking"),
             UpdateStage.UpToDate => Ui.Text("UpdLatestAt",
                 updates!.CheckedAt?.ToString("t", System.Globalization.CultureInfo.CurrentCulture) ?? ""),
-            UpdateStage.Offline => Ui.Text("UpdOffline"),
             UpdateStage.Available or UpdateStage.Failed or UpdateStage.AdminDenied =>
                 Ui.Text("UpdAvailable", version ?? "", Ui.Size(updates!.DownloadSize)),
             UpdateStage.Downloading =>
@@ -358,7 +357,7 @@ public partial class SettingsWindow : Window
         };
         // Without a service, busy counts as true, which keeps the check button disabled.
         bool busy = updates?.IsBusy ?? true;
-        UpdateCheckButton.IsEnabled = !busy && stage is not UpdateStage.Unavailable;
+        UpdateCheckButton.IsEnabled = !busy && stage is not UpdateStage.Idle;
         // Update now needs a known version and shows only for Available or Failed. AdminDenied
         // shows the website button instead.
         UpdateNowButton.Visibility = (stage is UpdateStage.Available or UpdateStage.Failed)
@@ -506,9 +505,9 @@ public partial class SettingsWindow : Window
         // App.EffectiveChineseOutput what the follow choice resolves to, so the label names a
         // concrete script.
         string script = ScriptName(App.EffectiveChineseOutput(new() { RecognitionLanguage = language }));
-        // Auto and Zh get the wording that ties the script to recognition. The other languages get
+        // Auto and ChineseSimplified get the wording that ties the script to recognition. The other languages get
         // the plain follow wording.
-        return language is RecognitionLanguage.Auto or RecognitionLanguage.Zh
+        return language is RecognitionLanguage.Auto or RecognitionLanguage.ChineseSimplified
             ? Ui.Text("ScriptFollowRecognition", script)
             : Ui.Text("ScriptFollow", script);
     }
@@ -540,15 +539,15 @@ public partial class SettingsWindow : Window
     /// </summary>
     private static readonly Dictionary<RecognitionLanguage, string> OwnNames = new()
     {
-        [RecognitionLanguage.En] = "English",
-        [RecognitionLanguage.Ja] = "日本語",
-        [RecognitionLanguage.Ko] = "한국어",
-        [RecognitionLanguage.De] = "Deutsch",
-        [RecognitionLanguage.Fr] = "Français",
-        [RecognitionLanguage.Es] = "Español",
-        [RecognitionLanguage.Pt] = "Português",
-        [RecognitionLanguage.Ru] = "Русский",
-        [RecognitionLanguage.Uk] = "Українська",
+        [RecognitionLanguage.English] = "English",
+        [RecognitionLanguage.Japanese] = "日本語",
+        [RecognitionLanguage.Korean] = "한국어",
+        [RecognitionLanguage.German] = "Deutsch",
+        [RecognitionLanguage.French] = "Français",
+        [RecognitionLanguage.Spanish] = "Español",
+        [RecognitionLanguage.Portuguese] = "Português",
+        [RecognitionLanguage.Russian] = "Русский",
+        [RecognitionLanguage.Ukrainian] = "Українська",
     };
 
     /// <summary>
@@ -658,8 +657,8 @@ public partial class SettingsWindow : Window
         ShowModelAlerts();
 
         CudaService? cuda = _host.Cuda;
-        // With no service, or a None state, there is nothing to offer, so the card is hidden.
-        if (cuda is null || cuda.State == CudaState.None)
+        // With no service, or an Off state, there is nothing to offer, so the card is hidden.
+        if (cuda is null || cuda.State == CudaState.Off)
         {
             CudaCard.Visibility = Visibility.Collapsed;
             return;
@@ -791,10 +790,10 @@ public partial class SettingsWindow : Window
     private static string ScriptName(ChineseScript script) =>
         script switch
         {
-            ChineseScript.SimplifiedMainland => Ui.Text("ScriptSimplified"),
-            ChineseScript.TraditionalMainland => Ui.Text("ScriptTraditional"),
-            ChineseScript.TraditionalTaiwan => Ui.Text("ScriptTaiwan"),
-            ChineseScript.TraditionalHongKong => Ui.Text("ScriptHongKong"),
+            ChineseScript.Simplified => Ui.Text("ScriptSimplified"),
+            ChineseScript.Traditional => Ui.Text("ScriptTraditional"),
+            ChineseScript.Taiwan => Ui.Text("ScriptTaiwan"),
+            ChineseScript.HongKong => Ui.Text("ScriptHongKong"),
             _ => Ui.Text("ScriptAsRecognized"),
         };
 
@@ -1280,7 +1279,7 @@ public partial class SettingsWindow : Window
         string? problem = key.Check() switch
         {
             HotkeyProblem.NeedsModifier => Ui.Text("KeyNeedsModifier"),
-            HotkeyProblem.Reserved => Ui.Text("KeyNotAllowed"),
+            HotkeyProblem.NotAllowed => Ui.Text("KeyNotAllowed"),
             _ => null,
         };
         if (problem is null)
@@ -1476,12 +1475,12 @@ public partial class SettingsWindow : Window
         catch (RecorderException error)
         {
             // Recorder failures map onto the dictation error notices: a device that is gone,
-            // denied permission, or anything else as unavailable. The notice's title and body are
+            // denied permission, or anything else as a recorder failure. The notice's title and body are
             // shown inline in the critical colour, and no meter starts.
             Ui.Notice popup = Ui.For(new DictationError(
-                error.Failure == RecorderFailure.Gone ? ErrorKind.SwitchDevice
-                    : error.Failure == RecorderFailure.Permission ? ErrorKind.MicrophonePermission
-                    : ErrorKind.MicrophoneUnavailable,
+                error.Failure == RecorderFailure.NoDevice ? ErrorKind.MicrophoneUnavailable
+                    : error.Failure == RecorderFailure.PermissionDenied ? ErrorKind.MicrophoneDenied
+                    : ErrorKind.RecorderFailed,
                 null, null, error.Message));
             MicTestNote.SetResourceReference(TextBlock.ForegroundProperty, "SystemFillColorCriticalBrush");
             Show(MicTestNote, $"{popup.Title}  {popup.Body}".Trim());
@@ -1799,7 +1798,7 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>
-    /// The order of the arms sets priority. Installed, Missing and WrongSize come from the store, a
+    /// The order of the arms sets priority. Ready, Missing and WrongSize come from the store, a
     /// failed content check shows only when the status is none of those, and anything else reads as
     /// unverified.
     /// </summary>
@@ -1807,7 +1806,7 @@ public partial class SettingsWindow : Window
     {
         (string glyph, string brush, string text) = status switch
         {
-            ModelFileStatus.Installed => ("\uE73E", "SystemFillColorSuccessBrush", Ui.Text("StatusVerified")),
+            ModelFileStatus.Ready => ("\uE73E", "SystemFillColorSuccessBrush", Ui.Text("StatusVerified")),
             ModelFileStatus.Missing => ("\uE711", "SystemFillColorCriticalBrush", Ui.Text("StatusMissing")),
             ModelFileStatus.WrongSize => ("\uE7BA", "SystemFillColorCriticalBrush", Ui.Text("StatusWrongSize")),
             _ when _mismatched.Contains(spec.Key) => ("\uE7BA", "SystemFillColorCriticalBrush", Ui.Text("StatusMismatch")),
@@ -2306,8 +2305,8 @@ public partial class SettingsWindow : Window
     {
         RadioButton choice = _host.Settings.Residency switch
         {
-            ResidencyMode.PreloadCleanup => ResidencyCleanup,
-            ResidencyMode.PreloadBoth => ResidencyBoth,
+            ResidencyMode.CleanupResident => ResidencyCleanup,
+            ResidencyMode.BothResident => ResidencyBoth,
             _ => ResidencyOnDemand,
         };
         choice.IsChecked = true;
@@ -2322,8 +2321,8 @@ public partial class SettingsWindow : Window
         {
             return;
         }
-        _host.Settings.Residency = sender == ResidencyBoth ? ResidencyMode.PreloadBoth
-            : sender == ResidencyCleanup ? ResidencyMode.PreloadCleanup : ResidencyMode.OnDemand;
+        _host.Settings.Residency = sender == ResidencyBoth ? ResidencyMode.BothResident
+            : sender == ResidencyCleanup ? ResidencyMode.CleanupResident : ResidencyMode.OnDemand;
         _host.Save();
         // The host's response is started and not awaited.
         _ = _host.ResidencyChangedAsync();
@@ -2499,8 +2498,8 @@ public partial class SettingsWindow : Window
 
     private void OpenShare(ShareTarget target)
     {
-        // The target builds its posting page from the localized share text.
-        string page = target.PostPage(Ui.Text("ShareText"));
+        // The target builds its posting page from the localized share text, its {url} filled in.
+        string page = target.PostPage(Ui.Text("ShareText").Replace("{url}", ShareLink));
         try
         {
             Process.Start(new ProcessStartInfo(page) { UseShellExecute = true })?.Dispose();

@@ -266,10 +266,10 @@ internal static class StatsCatArt
         {
             // Pose and FromPose are set to the same value for every reading pose. Only the sitting
             // reader takes LookUp, HeadTurn and the optional open mouth.
-            case Reading.Sit: cat.Pose = cat.FromPose = Pose.Sit; cat.LookUp = -0.8; cat.HeadTurn = turn; cat.MouthOpen = smile; break;
-            case Reading.Prone: cat.Pose = cat.FromPose = Pose.Loaf; cat.Crouch = 0.85; break;
-            case Reading.Curl: cat.Pose = cat.FromPose = Pose.Skite; cat.EarPerk = 0.8; break;
-            case Reading.Back: cat.Pose = cat.FromPose = Pose.Cleaning; break;
+            case Reading.Sit: cat.Pose = cat.FromPose = Pose.Front; cat.LookUp = -0.8; cat.HeadTurn = turn; cat.MouthOpen = smile; break;
+            case Reading.Prone: cat.Pose = cat.FromPose = Pose.Side; cat.Crouch = 0.85; break;
+            case Reading.Curl: cat.Pose = cat.FromPose = Pose.Curl; cat.EarPerk = 0.8; break;
+            case Reading.Back: cat.Pose = cat.FromPose = Pose.Back; break;
         }
         // Apply runs after every property is set.
         cat.Apply();

@@ -44,8 +44,8 @@ internal sealed class StatusPresenter(
         _fresh = false; // the note names this take; the next one needs its own
         if (note is not null) log($"stats: {note.Text} (level {note.Level})");
         // The && short-circuits, so redoTip is only called when no stats note is shown.
-        overlay.ShowPasted(mode, characters, redoTipLeft: note is null && redoTip(),
-            statsNote: note?.Text, statsLevel: note?.Level ?? 0);
+        overlay.ShowPasted(mode, characters, tip: note is null && redoTip(),
+            milestone: note?.Text, catLevel: note?.Level ?? 0);
     });
 
     /// A take reached its destination — record it in the stats, on the UI thread.

@@ -75,9 +75,9 @@ public static class Theme
                 ShadowOpacity: 0,
                 Keys: new Dictionary<DictationMode, KeyColors>
                 {
-                    [DictationMode.Type] = key,
-                    [DictationMode.Clipboard] = key,
-                    [DictationMode.Command] = key,
+                    [DictationMode.Verbatim] = key,
+                    [DictationMode.Clean] = key,
+                    [DictationMode.Raw] = key,
                 });
         }
 
@@ -86,7 +86,7 @@ public static class Theme
             // Alpha 240 of 255 leaves the pill slightly see-through; the light fill below does the
             // same.
             var pillFill = Brush(240, 30, 31, 39);
-            // The Command key passes an explicit tint from its light ink at alpha 48, because its
+            // The Raw key passes an explicit tint from its light ink at alpha 48, because its
             // fill is dark.
             return new Palette(
                 Surface: pillFill,
@@ -99,9 +99,9 @@ public static class Theme
                 ShadowOpacity: 0.45,
                 Keys: new Dictionary<DictationMode, KeyColors>
                 {
-                    [DictationMode.Type] = Key(139, 140, 248, 16, 17, 34, tint: null),
-                    [DictationMode.Clipboard] = Key(243, 196, 79, 29, 22, 0, tint: null),
-                    [DictationMode.Command] = Key(58, 60, 74, 228, 229, 238, tint: WpfColor.FromArgb(48, 228, 229, 238)),
+                    [DictationMode.Verbatim] = Key(139, 140, 248, 16, 17, 34, tint: null),
+                    [DictationMode.Clean] = Key(243, 196, 79, 29, 22, 0, tint: null),
+                    [DictationMode.Raw] = Key(58, 60, 74, 228, 229, 238, tint: WpfColor.FromArgb(48, 228, 229, 238)),
                 });
         }
 
@@ -117,9 +117,9 @@ public static class Theme
             ShadowOpacity: 0.18,
             Keys: new Dictionary<DictationMode, KeyColors>
             {
-                [DictationMode.Type] = Key(79, 70, 229, 255, 255, 255, tint: null),
-                [DictationMode.Clipboard] = Key(224, 165, 18, 29, 22, 0, tint: null),
-                [DictationMode.Command] = Key(228, 229, 238, 61, 64, 82, tint: WpfColor.FromArgb(36, 61, 64, 82)),
+                [DictationMode.Verbatim] = Key(79, 70, 229, 255, 255, 255, tint: null),
+                [DictationMode.Clean] = Key(224, 165, 18, 29, 22, 0, tint: null),
+                [DictationMode.Raw] = Key(228, 229, 238, 61, 64, 82, tint: WpfColor.FromArgb(36, 61, 64, 82)),
             });
     }
 
@@ -141,7 +141,7 @@ public static class Theme
 
     /// <summary>
     /// Fill and ink are opaque; with no tint given, the resting tint is the fill's own RGB at alpha
-    /// 36, so the light Type key's fill 79,70,229 gives a tint of ARGB 36,79,70,229.
+    /// 36, so the light Verbatim key's fill 79,70,229 gives a tint of ARGB 36,79,70,229.
     /// </summary>
     private static KeyColors Key(byte r, byte g, byte b, byte ir, byte ig, byte ib, WpfColor? tint = null)
         => new(

@@ -18,7 +18,7 @@ public sealed class TrayIcon : IDisposable
 {
     /// The mode rows of the tray menu, in the order they are listed.
     private static readonly DictationMode[] RedoOrder =
-        [DictationMode.Cleanup, DictationMode.Raw, DictationMode.Rewrite];
+        [DictationMode.Clean, DictationMode.Raw, DictationMode.Verbatim];
 
     /// <summary>
     /// Shell_NotifyIcon message and flag values for ShowWithCat; NimModify updates the icon
@@ -162,9 +162,9 @@ public sealed class TrayIcon : IDisposable
     /// What the icon shows: the real state, except a *paused* enabled tray reads as asleep
     /// (and loses its animation — nothing is happening).
     private TrayState Shown =>
-        _paused && _state is TrayState.Enabled or TrayState.Error ? TrayState.Paused : _state;
+        _paused && _state is TrayState.Idle or TrayState.Error ? TrayState.Paused : _state;
 
-    public void ShowUpdate(string version, Action open)
+    public void ShowUpdate(string? version, Action? open = null)
     {
         _updateVersion = version;
         _update.Visible = version is not null;

@@ -4,6 +4,7 @@
  * that entry's IsPromoted DWORD to 1. SamePath expands a leading known-folder GUID with
  * SHGetKnownFolderPath, then compares full paths ignoring case.
  */
+using System.IO;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 

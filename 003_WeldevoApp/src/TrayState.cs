@@ -4,4 +4,4 @@ using Weldevo.Core.Pipeline;
 
 namespace Weldevo.App;
 
-public enum TrayState { Idle, Listening, Processing, Error }
+public enum TrayState { Idle, Listening, Processing, Error, Paused }

@@ -194,10 +194,10 @@ public static class UiExport
             {
                 rows.Add(new Arg(kind.ToString(), new DictationError(kind, null, null, "{detail}")));
                 // these kinds carry a Failure
-                if (kind is ErrorKind.Transport or ErrorKind.Upstream)
+                if (kind is ErrorKind.RecognitionFailed or ErrorKind.CleanupFailed)
                     rows.AddRange(Enum.GetValues<FailureReason>().Select(r => new Arg($"{kind}:{r}", new DictationError(kind, new Failure(r, "", HttpPlaceholder)))));
                 // this one carries a VerbatimRejection
-                if (kind == ErrorKind.VerbatimRejected)
+                if (kind == ErrorKind.VerbatimFellBack)
                     rows.AddRange(Enum.GetValues<Core.Text.VerbatimRejectionKind>().Select(r => new Arg($"{kind}:{r}", new DictationError(kind, null, new Core.Text.VerbatimRejection(r, "")))));
             }
             return rows;

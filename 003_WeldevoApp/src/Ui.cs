@@ -163,7 +163,7 @@ public static class Ui
         DictationStatus.Listening => T("正在听", "正在聽", "聞き取り中", "Listening", "듣는 중"),
         DictationStatus.Recognizing => T("正在识别", "正在辨識", "認識中", "Recognizing", "인식 중"),
         DictationStatus.Cleaning => T("正在整理", "正在整理", "整えています", "Cleaning up", "정리 중"),
-        DictationStatus.Verbatimming => T("正在整理（逐字）", "正在整理（逐字）", "整えています（言葉どおり）", "Cleaning up (verbatim)", "정리 중(말 그대로)"),
+        DictationStatus.CleaningVerbatim => T("正在整理（逐字）", "正在整理（逐字）", "整えています（言葉どおり）", "Cleaning up (verbatim)", "정리 중(말 그대로)"),
         _ => "",
     };
 
@@ -183,7 +183,7 @@ public static class Ui
         ? T("出错", "出錯", "エラー", "Error", "오류")
         : p switch
         {
-            DictationPhase.Recording => T("正在听", "正在聽", "聞き取り中", "Listening", "듣는 중"),
+            DictationPhase.Listening => T("正在听", "正在聽", "聞き取り中", "Listening", "듣는 중"),
             DictationPhase.Processing => T("正在处理", "正在處理", "処理中", "Processing", "처리 중"),
             _ => T("空闲", "閒置", "待機中", "Idle", "대기 중"),
         };
@@ -257,15 +257,15 @@ public static class Ui
 
     /// <summary>
     /// Gives a question sign to outcomes that are reported but not failures; every kind listed here
-    /// is built with IsError false in For, so its sign would otherwise be None. Other kinds keep
+    /// is built with IsError false in For, so its sign would otherwise be Info. Other kinds keep
     /// the sign set when the notice was built, including the Question set inline for a rejected
     /// cleanup.
     /// </summary>
     private static Notice Signed(ErrorKind kind, Notice notice) => kind switch
     {
-        ErrorKind.NoSpeech or ErrorKind.NothingRecognized or ErrorKind.VerbatimRejected
-            or ErrorKind.ModelFailed or ErrorKind.RawForUnreliableCleanup or ErrorKind.ModelTooSmallForCleanup
-            or ErrorKind.Busy or ErrorKind.NothingToRedo
+        ErrorKind.NoSpeech or ErrorKind.NoText or ErrorKind.VerbatimFellBack
+            or ErrorKind.CleanupModelMissing or ErrorKind.CleanupFellBack or ErrorKind.CleanupUnsupported
+            or ErrorKind.Busy or ErrorKind.NothingToRetry
             => notice with { Sign = NoticeSign.Question },
         _ => notice,
     };
@@ -301,26 +301,26 @@ public static class Ui
         Notice notice;
         switch (e.Kind)
         {
-            // The third argument true marks a real error, which gives the Error sign by default.
-            case ErrorKind.NotSetUp:
+            // The third argument true marks a real error, which gives the Alert sign by default.
+            case ErrorKind.ModelsMissing:
                 notice = new Notice(
                     T("模型还没下载", "模型還沒下載", "モデルがまだダウンロードされていません", "Models are not downloaded yet", "모델을 아직 다운로드하지 않았어요"),
                     T("请先下载模型，再按快捷键。", "請先下載模型，再按快速鍵。", "先にモデルをダウンロードしてください。", "Download the models first, then press the key again.", "먼저 모델을 다운로드한 뒤 키를 다시 눌러 주세요."),
                     true);
                 break;
-            case ErrorKind.PermissionDenied:
+            case ErrorKind.MicrophoneDenied:
                 notice = new Notice(
                     T("麦克风被 Windows 挡住了", "麥克風被 Windows 擋住了", "マイクが Windows にブロックされています", "Windows is blocking the microphone", "Windows가 마이크를 막고 있어요"),
                     T("设置 → 隐私和安全性 → 麦克风，打开「让桌面应用访问麦克风」。", "設定 → 隱私權與安全性 → 麥克風，開啟「讓傳統型應用程式存取您的麥克風」。", "設定 → プライバシーとセキュリティ → マイク で「デスクトップ アプリがマイクにアクセスできるようにする」をオンに。", "Settings → Privacy & security → Microphone: turn on \"Let desktop apps access your microphone\".", "설정 → 개인 정보 및 보안 → 마이크에서 ‘데스크톱 앱에서 마이크에 액세스할 수 있도록 허용’을 켜 주세요."),
                     true);
                 break;
-            case ErrorKind.AudioSourceMissing:
+            case ErrorKind.MicrophoneUnavailable:
                 notice = new Notice(
                     T("找不到麦克风", "找不到麥克風", "マイクが見つかりません", "No microphone found", "마이크를 찾을 수 없어요"),
                     T("请接上麦克风，或在设置里换一个。", "請接上麥克風，或在設定裡換一個。", "マイクを接続するか、設定で選び直してください。", "Connect a microphone or pick another one in Settings.", "마이크를 연결하거나 설정에서 다른 마이크를 골라 주세요."),
                     true);
                 break;
-            case ErrorKind.AudioCaptureFailed:
+            case ErrorKind.RecorderFailed:
                 // The body appends e.Detail in parentheses; a null Detail interpolates as nothing,
                 // leaving empty parentheses.
                 notice = new Notice(
@@ -337,13 +337,13 @@ public static class Ui
                     T("没听到说话", "沒聽到說話", "音声が聞き取れませんでした", "No speech heard", "말소리가 들리지 않았어요"),
                     T("什么也没贴。", "什麼也沒貼。", "何も貼り付けていません。", "Nothing was pasted.", "아무것도 붙여 넣지 않았어요."), false);
                 break;
-            case ErrorKind.AudioNotHeard:
+            case ErrorKind.MicrophoneSilent:
                 notice = new Notice(
                     T("麦克风没有声音进来", "麥克風沒有聲音進來", "マイクから音が届いていません", "No sound is coming from the microphone", "마이크에서 소리가 들어오지 않아요"),
                     T("请在设置 → 麦克风里换一个试试；还不行的话，重启电脑通常就好了。", "請在設定 → 麥克風裡換一個試試；還是不行的話，重新開機通常就好了。", "設定 → マイクで別のマイクを選んでみてください。それでも駄目なら、PC を再起動すると直ることが多いです。", "Try another one in Settings → Microphone. If that does not help, restarting the PC usually does.", "설정 → 마이크에서 다른 마이크를 골라 보세요. 그래도 안 되면 PC를 다시 시작하면 대개 해결돼요."),
                     true);
                 break;
-            case ErrorKind.NotUnderstood:
+            case ErrorKind.RecognitionFailed:
                 {
                     // Asks for the key that redoes the recording as Clean; the default RedoKey
                     // returns null for every mode, which switches the body to the tray-menu
@@ -363,18 +363,18 @@ public static class Ui
                         true);
                     break;
                 }
-            case ErrorKind.NothingRecognized:
+            case ErrorKind.NoText:
                 notice = new Notice(
                     T("没识别出文字", "沒辨識出文字", "文字を認識できませんでした", "No text recognized", "인식된 글자가 없어요"),
                     T("什么也没贴。", "什麼也沒貼。", "何も貼り付けていません。", "Nothing was pasted.", "아무것도 붙여 넣지 않았어요."), false);
                 break;
             case ErrorKind.CleanupFailed:
                 // The property pattern matches only a non-null Failure whose Reason is
-                // NotCleanedAsInstructed; that case is not an error, gets a Question sign directly
+                // Unrelated; that case is not an error, gets a Question sign directly
                 // and offers both the raw and the verbatim keys. Any other cleanup failure, a null
                 // Failure included (Reason then yields "?"), is an error that points to the raw
                 // text only.
-                notice = e.Failure is { Reason: FailureReason.NotCleanedAsInstructed }
+                notice = e.Failure is { Reason: FailureReason.Unrelated }
                     ? new Notice(
                         T("整理没贴出：模型没照你的话整理", "整理沒貼出：模型沒照你的話整理", "「整える」の結果は貼りませんでした：話した内容どおりに整えられていません",
                           "Cleanup not pasted: the model did not tidy what you said", "정리 결과를 붙여 넣지 않았어요: 말한 내용대로 정리되지 않았어요"), RawOrVerbatimKept, false)
@@ -383,7 +383,7 @@ public static class Ui
                         T($"整理失败：{Reason(e.Failure)}", $"整理失敗：{Reason(e.Failure)}", $"文章を整えられませんでした：{Reason(e.Failure)}",
                           $"Cleanup failed: {Reason(e.Failure)}", $"정리하지 못했어요: {Reason(e.Failure)}"), RawKept, true);
                 break;
-            case ErrorKind.VerbatimRejected:
+            case ErrorKind.VerbatimFellBack:
                 // Why names what the model did wrong in its draft and falls back to the failure
                 // reason when there is no rejection.
                 notice = new Notice(
@@ -392,7 +392,7 @@ public static class Ui
                       $"{Why(e)}。口頭禪可能沒刪乾淨。", $"{Why(e)}。フィラーが残っているかもしれません。", $"{Why(e)}. Some fillers may remain.",
                       $"{Why(e)}. 군말이 조금 남아 있을 수 있어요."), false);
                 break;
-            case ErrorKind.ModelFailed:
+            case ErrorKind.CleanupModelMissing:
                 notice = new Notice(
                     T("整理模型还在下载，先贴了原文", "整理模型還在下載，先貼了原文", "整形モデルはダウンロード中のため、原文を貼りました",
                       "The cleanup model is still downloading, so the raw text was pasted", "정리 모델을 아직 다운로드하는 중이라 원문을 붙여 넣었어요"),
@@ -400,14 +400,14 @@ public static class Ui
                     "終わったらお知らせします。それまでも F9 は使えます。", "You'll be told when it's done; F9 works meanwhile.",
                       "끝나면 알려 드릴게요. 그동안에도 F9는 쓸 수 있어요."), false);
                 break;
-            case ErrorKind.RawForUnreliableCleanup:
+            case ErrorKind.CleanupFellBack:
                 notice = new Notice(
                     T("整理结果不可靠，已改贴逐字版", "整理結果不可靠，已改貼逐字版", "「整える」の結果が不確かなため、「言葉どおり」の文を貼りました",
                       "The cleanup was unreliable, so the verbatim text was pasted", "정리 결과를 믿기 어려워서 ‘말 그대로’ 결과를 붙여 넣었어요"), T($"原因：{Reason(e.Failure)}。",
                       $"原因：{Reason(e.Failure)}。", $"理由：{Reason(e.Failure)}。", $"Why: {Reason(e.Failure)}.",
                       $"이유: {Reason(e.Failure)}"), false);
                 break;
-            case ErrorKind.ModelTooSmallForCleanup:
+            case ErrorKind.CleanupUnsupported:
                 notice = new Notice(
                     T("这台电脑不支持整理，贴的是逐字稿", "這台電腦不支援整理，貼的是逐字稿", "この PC は「整える」に対応していないため、「言葉どおり」の結果を貼りました",
                       "This PC does not do cleanup, so the verbatim text was pasted", "이 PC는 정리를 지원하지 않아서 ‘말 그대로’ 결과를 붙여 넣었어요"),
@@ -417,12 +417,12 @@ public static class Ui
                       "그래픽 메모리가 부족해서 경량 모델을 쓰고 있어요. 설정 → 모델에서 바꿀 수 있어요."), false);
                 break;
             case ErrorKind.PasteFailed:
-                // PasteByHand is shared with TargetElevated, since in both cases the user finishes
+                // PasteByHand is shared with PasteBlockedElevated, since in both cases the user finishes
                 // the paste with Ctrl+V.
                 notice = new Notice(
                     T("没能自动粘贴", "沒能自動貼上", "自動で貼り付けられませんでした", "Could not paste automatically", "자동으로 붙여 넣지 못했어요"), PasteByHand, true);
                 break;
-            case ErrorKind.TargetElevated:
+            case ErrorKind.PasteBlockedElevated:
                 notice = new Notice(
                     T("这个窗口以管理员身份运行，按键进不去", "這個視窗以系統管理員身分執行，按鍵進不去", "管理者として実行中のウィンドウにはキーを送れません",
                       "This window runs as administrator", "이 창은 관리자 권한으로 실행 중이에요"), PasteByHand, true);
@@ -436,7 +436,7 @@ public static class Ui
                     T("正在忙", "正在忙", "処理中です", "Busy", "처리 중이에요"), T("等这一段处理完再试。", "等這一段處理完再試。",
                     "この録音の処理が終わってからもう一度。", "Try again when this recording is done.", "이 녹음 처리가 끝난 뒤 다시 해 주세요."), false);
                 break;
-            case ErrorKind.NothingToRedo:
+            case ErrorKind.NothingToRetry:
                 notice = new Notice(
                     T("还没有上一段", "還沒有上一段", "直前の録音がありません", "Nothing to redo yet", "다시 할 녹음이 없어요"), T("先说一段话。", "先說一段話。", "まず何か話してください。",
                                                                    "Dictate something first.", "먼저 말해 주세요."), false);
@@ -501,7 +501,7 @@ public static class Ui
     }
 
     /// <summary>
-    /// Shared by PasteFailed and TargetElevated, both built as errors.
+    /// Shared by PasteFailed and PasteBlockedElevated, both built as errors.
     /// </summary>
     private static string PasteByHand => T("文字在剪贴板里，请按 Ctrl+V 手动粘贴。", "文字在剪貼簿裡，請按 Ctrl+V 手動貼上。",
                      "文字はクリップボードにあります。Ctrl+V で貼り付けてください。",
@@ -509,29 +509,29 @@ public static class Ui
 
     /// <summary>
     /// f?.Reason is null when f is null, which lands in the discard arm and yields "?", as does any
-    /// reason not listed. The ServerError arm runs only for a non-null f, so f.HttpStatus is never
+    /// reason not listed. The HttpError arm runs only for a non-null f, so f.HttpStatus is never
     /// read from a null f.
     /// </summary>
     private static string Reason(Failure? f) => f?.Reason switch
     {
-        FailureReason.AccelerationUnavailable => T("显存不够", "顯示記憶體不足", "VRAM が足りません",
+        FailureReason.OutOfMemory => T("显存不够", "顯示記憶體不足", "VRAM が足りません",
             "not enough GPU memory", "그래픽 메모리가 부족해요"),
-        FailureReason.CouldNotStart => T("模型没能加载", "模型無法載入", "モデルを読み込めませんでした",
+        FailureReason.ModelLoadFailed => T("模型没能加载", "模型無法載入", "モデルを読み込めませんでした",
             "the model could not be loaded", "모델을 불러오지 못했어요"),
-        FailureReason.TimedOut => T("模型加载超时", "模型載入逾時", "モデルの読み込みがタイムアウトしました",
+        FailureReason.ModelLoadTimeout => T("模型加载超时", "模型載入逾時", "モデルの読み込みがタイムアウトしました",
             "loading the model timed out", "모델을 불러오는 데 시간이 너무 오래 걸렸어요"),
-        FailureReason.Unavailable => T("没有完成", "沒有完成", "完了しませんでした", "it did not finish", "끝나지 않았어요"),
-        FailureReason.ServerError => T($"出错（HTTP {f.HttpStatus}）",
+        FailureReason.RequestFailed => T("没有完成", "沒有完成", "完了しませんでした", "it did not finish", "끝나지 않았어요"),
+        FailureReason.HttpError => T($"出错（HTTP {f.HttpStatus}）",
                                          $"出錯（HTTP {f.HttpStatus}）", $"エラー（HTTP {f.HttpStatus}）",
                                          $"error (HTTP {f.HttpStatus})", $"오류(HTTP {f.HttpStatus})"),
         FailureReason.EmptyResult => T("结果是空的", "結果是空的", "結果が空でした", "the result was empty", "결과가 비어 있어요"),
-        FailureReason.UnrecognizableResult => T("结果不像原话", "結果不像原話", "結果が元の発話と違いすぎます",
+        FailureReason.NotLikeSpeech => T("结果不像原话", "結果不像原話", "結果が元の発話と違いすぎます",
             "the result does not look like what you said", "결과가 말한 내용과 너무 달라요"),
-        FailureReason.NotCleanedAsInstructed => T("模型没照你的话整理", "模型沒照你的話整理", "話した内容どおりに整えられていません",
+        FailureReason.Unrelated => T("模型没照你的话整理", "模型沒照你的話整理", "話した内容どおりに整えられていません",
             "the model did not tidy what you said", "말한 내용대로 정리되지 않았어요"),
-        FailureReason.WrongLanguage => T("结果换成了你没说的语言", "結果換成了你沒說的語言", "結果が話していない言語になっていました",
+        FailureReason.Translated => T("结果换成了你没说的语言", "結果換成了你沒說的語言", "結果が話していない言語になっていました",
             "it came back in a language you did not speak", "말하지 않은 언어로 나왔어요"),
-        FailureReason.ChangedTone => T("结果改了你说话的语气或方言", "結果改了你說話的語氣或方言", "話し方（丁寧さや方言）が変わっていました",
+        FailureReason.ChangedRegister => T("结果改了你说话的语气或方言", "結果改了你說話的語氣或方言", "話し方（丁寧さや方言）が変わっていました",
             "it changed how you said it (politeness or dialect)", "말투(존댓말이나 방언)가 바뀌었어요"),
         _ => "?",
     };
@@ -542,9 +542,9 @@ public static class Ui
     /// </summary>
     private static string Why(DictationError e) => e.Rejection?.Kind switch
     {
-        VerbatimRejectionKind.Dropped => T("模型删掉了原话", "模型刪掉了原話", "モデルが発話の一部を削除しました",
+        VerbatimRejectionKind.DeletedContent => T("模型删掉了原话", "模型刪掉了原話", "モデルが発話の一部を削除しました",
             "the model dropped part of what you said", "모델이 말한 내용 일부를 지웠어요"),
-        VerbatimRejectionKind.Added => T("模型加了原话里没有的字", "模型加了原話裡沒有的字", "モデルが元にない言葉を足しました",
+        VerbatimRejectionKind.AddedText => T("模型加了原话里没有的字", "模型加了原話裡沒有的字", "モデルが元にない言葉を足しました",
             "the model added words you did not say", "모델이 말하지 않은 말을 덧붙였어요"),
         VerbatimRejectionKind.Reordered => T("模型改了语序", "模型改了語序", "モデルが語順を変えました", "the model reordered your words", "모델이 말의 순서를 바꿨어요"),
         VerbatimRejectionKind.Empty => T("模型的稿是空的", "模型的稿是空的", "モデルの案が空でした", "the model returned nothing", "모델이 아무것도 내놓지 않았어요"),
@@ -691,14 +691,14 @@ public static class Ui
                     $"{seconds / 3600d:0.#} h", $"{seconds / 3600d:0.#}시간");
 
     /// <summary>一条提示：标题、正文、是不是错误，以及旁边的符号。</summary>
-    public sealed record Notice(string Title, string Body, bool IsError)
+    public sealed record Notice(string Title, string Body, bool IsError = false)
     {
         /// <summary>
         /// Derived from IsError only when no initializer sets Sign; object initializers and
         /// with-expressions override it, as For and Signed do. A copy made with with keeps the
         /// source's Sign rather than recomputing it from a changed IsError.
         /// </summary>
-        public NoticeSign Sign { get; init; } = IsError ? NoticeSign.Error : NoticeSign.None;
+        public NoticeSign Sign { get; init; } = IsError ? NoticeSign.Alert : NoticeSign.Info;
     }
 
     /// <summary>演示用的一段话：说的、原文、逐字、整理后，以及几句混着语言的话。</summary>

@@ -14,7 +14,7 @@ using System.Text.Json.Serialization;
 /// </summary>
 /// <param name="From">the version that was replaced</param>
 /// <param name="To">the version now running</param>
-/// <param name="Event">what the update did</param>
+/// <param name="Event">the name of the event the new version sets once it is up, or null when there is none to set</param>
 /// <param name="Failed">why the update failed, or null</param>
 public sealed record UpdateHandover(string From, string To, string Event, string? Failed = null)
 {

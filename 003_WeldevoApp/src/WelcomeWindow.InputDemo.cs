@@ -28,7 +28,7 @@ public partial class WelcomeWindow
     /// <summary>
     /// Order of both the columns and the end buttons.
     /// </summary>
-    private static readonly DictationMode[] TryOrder = [DictationMode.Translate, DictationMode.Verbatim, DictationMode.Cleanup];
+    private static readonly DictationMode[] TryOrder = [DictationMode.Raw, DictationMode.Verbatim, DictationMode.Clean];
 
     private DemoSink? _sink;
     private MicrophoneLevelMeter? _tryMeter;
@@ -140,8 +140,8 @@ public partial class WelcomeWindow
         // Verbatim has no reference and is always shown plain.
         var reference = mode switch
         {
-            DictationMode.Cleanup => _results.GetValueOrDefault(DictationMode.Translate),
-            DictationMode.Translate => _results.GetValueOrDefault(DictationMode.Verbatim),
+            DictationMode.Clean => _results.GetValueOrDefault(DictationMode.Raw),
+            DictationMode.Raw => _results.GetValueOrDefault(DictationMode.Verbatim),
             _ => null,
         };
         if (reference is null)
@@ -154,7 +154,7 @@ public partial class WelcomeWindow
         foreach (var (text, same) in CharDiff.Runs(result, reference))
         {
             var run = new System.Windows.Documents.Run(text);
-            if (!same && mode == DictationMode.Translate)
+            if (!same && mode == DictationMode.Raw)
             {
                 run.TextDecorations = TextDecorations.Strikethrough;
                 run.SetResourceReference(System.Windows.Documents.Run.ForegroundProperty, "TextFillColorSecondaryBrush");
@@ -370,7 +370,7 @@ public partial class WelcomeWindow
             return;
         }
         var said = Ui.Demo(DemoLanguage);
-        TryIntro.Text = Ui.Text("W8Intro", KeyName(DictationMode.Cleanup));
+        TryIntro.Text = Ui.Text("W8Intro", KeyName(DictationMode.Clean));
         // The mixed sentence joins its lines with spaces, and the button label names the other
         // mode.
         TrySentence.Text = _tryMixed ? string.Join(" ", said.Mixed) : said.Said;
@@ -416,7 +416,7 @@ public partial class WelcomeWindow
         }
         TryState.Text = Ui.Text(
             phase == DictationPhase.Listening ? "W8Listening"
-            : phase == DictationPhase.Cleaning ? "W8Working"
+            : phase == DictationPhase.Processing ? "W8Working"
             : "W8Idle");
         TryButtons.Children.Clear();
         // Idle offers one start button, which presses the cleanup key. Listening offers one end
@@ -424,13 +424,13 @@ public partial class WelcomeWindow
         // cancel button.
         if (phase == DictationPhase.Idle)
         {
-            TryButtons.Children.Add(TryButton(Ui.Text("W8Start"), DictationMode.Cleanup, accent: true));
+            TryButtons.Children.Add(TryButton(Ui.Text("W8Start"), DictationMode.Clean, accent: true));
         }
         else if (phase == DictationPhase.Listening)
         {
             foreach (var mode in TryOrder)
             {
-                TryButtons.Children.Add(TryButton(Ui.Text("W8EndWith", KeyName(mode)), mode, accent: mode == DictationMode.Cleanup));
+                TryButtons.Children.Add(TryButton(Ui.Text("W8EndWith", KeyName(mode)), mode, accent: mode == DictationMode.Clean));
             }
         }
         if (phase != DictationPhase.Idle)

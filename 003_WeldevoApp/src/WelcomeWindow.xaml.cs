@@ -23,7 +23,7 @@ using Weldevo.Core.Llm;
 using Weldevo.Core.Models;
 using Weldevo.Core.Pipeline;
 using Weldevo.Core.Text;
-using Weldevo.Core.Updates;
+using Weldevo.Core.Update;
 using Weldevo.Windows;
 using Microsoft.Win32;
 
@@ -135,7 +135,7 @@ public partial class WelcomeWindow : Window
         AutostartBox.IsChecked = Autostart.IsEnabled;
         AutoUpdateBox.IsChecked = _host.Settings.AutoCheckUpdates;
         // The auto-update box shows only when an update service exists and its stage is not None.
-        AutoUpdateBox.Visibility = _host.Updates is { } uc && uc.Stage != UpdateStage.None
+        AutoUpdateBox.Visibility = _host.Updates is { } uc && uc.Stage != UpdateStage.Idle
             ? Visibility.Visible : Visibility.Collapsed;
         InitTry();
         ApplyContrast();
@@ -258,7 +258,7 @@ public partial class WelcomeWindow : Window
         NextButton.Content = Ui.Text(_page switch
         {
             0 => "W1Start",
-            2 when _downloads.State is DownloadState.NotStarted or DownloadState.Paused
+            2 when _downloads.State is DownloadState.Idle or DownloadState.Paused
                    && !_downloads.AllReady && _host.Settings.DownloadSource is null => "W3Start",
             8 => "W9Finish",
             _ => "Next",
@@ -273,7 +273,7 @@ public partial class WelcomeWindow : Window
         // Leaving the source page starts, resumes or retries the download from the checked source
         // unless every model is ready; a running download is left alone.
         if (_page == 2 && !_downloads.AllReady
-            && _downloads.State is DownloadState.NotStarted or DownloadState.Paused or DownloadState.Failed)
+            && _downloads.State is DownloadState.Idle or DownloadState.Paused or DownloadState.Failed)
         {
             _downloads.Start(SelectedSource());
         }
@@ -534,7 +534,7 @@ public partial class WelcomeWindow : Window
             case 8:
                 // The finish text names the cleanup key. The still-downloading card shows until
                 // every model is ready. The survey card is rebuilt on each refresh.
-                DoneBody.Text = Ui.Text("W9Body", KeyName(DictationMode.Cleanup));
+                DoneBody.Text = Ui.Text("W9Body", KeyName(DictationMode.Clean));
                 StillDownloading.Visibility = _downloads.AllReady ? Visibility.Collapsed : Visibility.Visible;
                 BuildSurvey();
                 break;
@@ -546,7 +546,7 @@ public partial class WelcomeWindow : Window
     // The CUDA runtime line: hidden when there is no CUDA service or it is not needed.
     private void ShowCuda()
     {
-        if (_host.Cuda is not { } cuda || cuda.State == CudaState.NotNeeded)
+        if (_host.Cuda is not { } cuda || cuda.State == CudaState.Off)
         {
             CudaText.Visibility = Visibility.Collapsed;
             return;
@@ -983,7 +983,7 @@ public partial class WelcomeWindow : Window
     {
         var d = _downloads;
         // The strip stays hidden until a download has started or a source has been saved.
-        var show = d.State != DownloadState.NotStarted || _host.Settings.DownloadSource is not null;
+        var show = d.State != DownloadState.Idle || _host.Settings.DownloadSource is not null;
         DownloadBar.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         var whole = d.TotalBytes;
         var progress = d.Progress;
@@ -1063,11 +1063,17 @@ public partial class WelcomeWindow : Window
         DlTitle.ToolTip = DlTitle.Text;
         if (_page is 2 or 7 or 8)
         {
-            // The source, try-it and finish pages read the download state.
+            // The source, try-it and finish pages read the download state. Progress comes about
+            // ten times a second, and the try-it and finish pages rebuild their buttons, so they
+            // are redrawn only when the state changes: a rebuild under a press loses the click.
             RefreshFrame();
-            RefreshPage();
+            if (_page == 2 || _pageDownload != (d.State, d.AsrReady, d.AllReady)) RefreshPage();
         }
+        _pageDownload = (d.State, d.AsrReady, d.AllReady);
     }
+
+    /// <summary>The download state the pages were last drawn with.</summary>
+    private (DownloadState, bool, bool) _pageDownload;
 
     // The prep publishes on another thread; play the report on this one.
     private void PrepChanged() => _ = Dispatcher.BeginInvoke(DownloadChanged);
@@ -1143,19 +1149,19 @@ public partial class WelcomeWindow : Window
     // cap, colours it gold and moves the star above it.
     private void ShowKey()
     {
-        Key9Cap.Text = KeyName(DictationMode.Translate);
+        Key9Cap.Text = KeyName(DictationMode.Raw);
         Key7Cap.Text = KeyName(DictationMode.Verbatim);
-        Key8Cap.Text = KeyName(DictationMode.Cleanup);
+        Key8Cap.Text = KeyName(DictationMode.Clean);
         var said = Ui.Demo(DemoLanguage);
         SaidText.Text = said.Said;
         // Key7 picks verbatim, Key8 cleanup, and anything else the translate key with the demo's
         // Raw text.
         var (mode, result) = Key7.IsChecked == true ? (DictationMode.Verbatim, said.Verbatim)
-            : Key8.IsChecked == true ? (DictationMode.Cleanup, said.Clean)
-            : (DictationMode.Translate, said.Raw);
+            : Key8.IsChecked == true ? (DictationMode.Clean, said.Clean)
+            : (DictationMode.Raw, said.Raw);
         YouGetText.Text = Ui.Text("W5YouGet", KeyName(mode));
-        var toEnglish = _host.Settings.Hotkeys[DictationMode.Translate].ToBinding().Redo;
-        var toCleanup = _host.Settings.Hotkeys[DictationMode.Cleanup].ToBinding().Redo;
+        var toEnglish = _host.Settings.Hotkeys[DictationMode.Raw].ToBinding().Redo;
+        var toCleanup = _host.Settings.Hotkeys[DictationMode.Clean].ToBinding().Redo;
         // The redo line appears only when both the translate and the cleanup bindings have a redo
         // key.
         RedoText.Text = toEnglish is null || toCleanup is null
@@ -1165,9 +1171,9 @@ public partial class WelcomeWindow : Window
 
         (Border Cap, TextBlock Text, DictationMode Mode)[] caps =
         [
-            (Cap9, Cap9Text, DictationMode.Translate),
+            (Cap9, Cap9Text, DictationMode.Raw),
             (Cap7, Cap7Text, DictationMode.Verbatim),
-            (Cap8, Cap8Text, DictationMode.Cleanup),
+            (Cap8, Cap8Text, DictationMode.Clean),
         ];
         foreach (var (cap, text, capMode) in caps)
         {
@@ -1184,7 +1190,7 @@ public partial class WelcomeWindow : Window
         Canvas.SetLeft(CapStar, mode switch
         {
             DictationMode.Verbatim => 198,
-            DictationMode.Translate => 86,
+            DictationMode.Raw => 86,
             _ => 310,
         });
         CapCaption.Text = Ui.ModeName(mode);

@@ -216,7 +216,7 @@ public sealed class WasapiRecorder(Func<string?> deviceId) : IRecorder
         catch (TimeoutException)
         {
             await s.StopAsync().ConfigureAwait(false);
-            throw new RecorderException(RecorderFailure.Failed, "the microphone opened but delivered no audio");
+            throw new RecorderException(RecorderFailure.NoAudio, "the microphone opened but delivered no audio");
         }
         catch   // cancellation — either way, the mic opens from zero next time
         {
@@ -226,7 +226,7 @@ public sealed class WasapiRecorder(Func<string?> deviceId) : IRecorder
     }
 
     /// <summary>The configured device; unplugged falls back to the role default. No input
-    /// at all is NotPresent: a machine with no microphone has nothing to fall back to.</summary>
+    /// at all is NoDevice: a machine with no microphone has nothing to fall back to.</summary>
     internal static MMDevice OpenDevice(string? id)
     {
         using var e = new MMDeviceEnumerator();
@@ -242,7 +242,7 @@ public sealed class WasapiRecorder(Func<string?> deviceId) : IRecorder
             catch (COMException) { }                  // unplugged between enumeration and start — the fallback is the point
         }
         try { return e.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console); }
-        catch (COMException x) when (x.HResult == E_NOTFOUND) { throw new RecorderException(RecorderFailure.NotPresent, "no microphone"); }
+        catch (COMException x) when (x.HResult == E_NOTFOUND) { throw new RecorderException(RecorderFailure.NoDevice, "no microphone"); }
     }
 
     const int E_ACCESSDENIED = unchecked((int)0x80070005);
@@ -257,8 +257,8 @@ public sealed class WasapiRecorder(Func<string?> deviceId) : IRecorder
     /// Failed with its code.</summary>
     internal static RecorderException Translate(COMException e) => e.HResult switch
     {
-        E_ACCESSDENIED => new RecorderException(RecorderFailure.OsDenied, e.Message),
-        E_NOTFOUND or AUDCLNT_E_DEVICE_INVALIDATED => new RecorderException(RecorderFailure.NotPresent, e.Message),
+        E_ACCESSDENIED => new RecorderException(RecorderFailure.PermissionDenied, e.Message),
+        E_NOTFOUND or AUDCLNT_E_DEVICE_INVALIDATED => new RecorderException(RecorderFailure.NoDevice, e.Message),
         _ => new RecorderException(RecorderFailure.Failed, $"0x{e.HResult:X8} {e.Message}"),
     };
 }

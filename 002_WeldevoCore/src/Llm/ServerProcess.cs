@@ -55,6 +55,34 @@ public static class AsrRequest
             ["max_tokens"] = MaxTokens(durationSeconds),
         };
     }
+
+    /// <summary>llama.cpp's own media marker, for a server whose /props names none.</summary>
+    private const string DefaultMediaMarker = "<__media__>";
+
+    /// <summary>
+    /// The same request with the language forced, for the raw <c>/completion</c> endpoint: the
+    /// chat layout written out by hand, the audio at the server's media marker, and the answer
+    /// begun with the recognizer's own language prefix, so the model only continues with the
+    /// transcript.
+    /// </summary>
+    public static JsonObject BuildForced(string? context, byte[] wav, double durationSeconds, string language, string? mediaMarker)
+    {
+        var marker = string.IsNullOrEmpty(mediaMarker) ? DefaultMediaMarker : mediaMarker;
+        var prompt = (context is null ? "" : "<|im_start|>system\n" + context + "<|im_end|>\n")
+            + "<|im_start|>user\n" + marker + "<|im_end|>\n"
+            + "<|im_start|>assistant\nlanguage " + language + "<asr_text>";
+
+        return new JsonObject
+        {
+            ["prompt"] = new JsonObject
+            {
+                ["prompt_string"] = prompt,
+                ["multimodal_data"] = new JsonArray { Convert.ToBase64String(wav) },
+            },
+            ["temperature"] = 0,
+            ["n_predict"] = MaxTokens(durationSeconds),
+        };
+    }
 }
 
 #if REPEATED_COPY // a repeat of the type in RewriteRequest.cs; left out of the build

@@ -31,6 +31,14 @@ public sealed class ModelStore : IModelCatalog
 
     public ModelSpec Cleanup => _allSpecs.First(s => s.Key == CleanupKey);
 
+    /// <summary>The cleanup model chosen but not yet downloaded; the one in use stays until it is in.</summary>
+    public string? PendingKey { get; set; }
+
+    public ModelSpec? Pending => _allSpecs.FirstOrDefault(s => s.IsCleanup && s.Key == PendingKey);
+
+    /// <summary>How long a .part file may lie untouched before the start sweeps it away.</summary>
+    public static TimeSpan StalePart { get; } = TimeSpan.FromDays(7);
+
     public bool CleanupVerbatimOnly => Cleanup.VerbatimOnly;
 
     public IReadOnlyList<ModelSpec> AllSpecs => _allSpecs;
@@ -77,6 +85,37 @@ public sealed class ModelStore : IModelCatalog
         }
     }
 
+    public void DeletePart(ModelSpec spec) => File.Delete(PathOf(spec) + ".part");
+
+    public IEnumerable<string> SweepStaleParts(DateTime utcNow)
+    {
+        var swept = new List<string>();
+        if (!Directory.Exists(_modelDir))
+        {
+            return swept;
+        }
+
+        foreach (var part in Directory.EnumerateFiles(_modelDir, "*.part"))
+        {
+            try
+            {
+                if (utcNow - File.GetLastWriteTimeUtc(part) > StalePart)
+                {
+                    File.Delete(part);
+                    swept.Add(part);
+                }
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
+        }
+
+        return swept;
+    }
+
     public ModelFileStatus StatusOf(ModelSpec spec)
     {
         var path = PathOf(spec);
@@ -88,7 +127,7 @@ public sealed class ModelStore : IModelCatalog
                 return ModelFileStatus.Missing;
             }
 
-            if (info.Length != spec.Size)
+            if (spec.ShaFor(info.Length) is null)
             {
                 return ModelFileStatus.WrongSize;
             }
@@ -110,6 +149,10 @@ public sealed class ModelStore : IModelCatalog
     public IReadOnlyList<ModelSpec> Specs =>
         _allSpecs.Where(s => !s.IsCleanup || s.Key == CleanupKey).ToList();
 
+    /// <summary>What the download fetches: <see cref="Specs"/> and the pending cleanup model.</summary>
+    public IReadOnlyList<ModelSpec> DownloadSpecs =>
+        Pending is { } pending && !Specs.Contains(pending) ? [.. Specs, pending] : Specs;
+
     public string PathOf(ModelSpec spec) => Path.Combine(spec.Bundled ? _bundledDir : _modelDir, spec.File);
 
     public string PathOf(string key) => PathOf(_allSpecs.First(s => s.Key == key));
@@ -122,14 +165,14 @@ public sealed class ModelStore : IModelCatalog
         try
         {
             var info = new FileInfo(path);
-            if (!info.Exists || info.Length != spec.Size)
+            if (!info.Exists || spec.ShaFor(info.Length) is not { } sha)
             {
                 return false;
             }
 
             var marker = path + ".sha256";
             return File.Exists(marker) &&
-                   string.Equals(File.ReadAllText(marker).Trim(), spec.Sha256, StringComparison.OrdinalIgnoreCase);
+                   string.Equals(File.ReadAllText(marker).Trim(), sha, StringComparison.OrdinalIgnoreCase);
         }
         catch (IOException)
         {
@@ -154,20 +197,20 @@ public sealed class ModelStore : IModelCatalog
     {
         var path = PathOf(spec);
 
-        if (!File.Exists(path) || new FileInfo(path).Length != spec.Size)
+        if (!File.Exists(path) || spec.ShaFor(new FileInfo(path).Length) is not { } sha)
         {
             File.Delete(path + ".sha256");
             return false;
         }
 
         var actual = await HashFileAsync(path, progress, ct).ConfigureAwait(false);
-        if (!string.Equals(actual, spec.Sha256, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(actual, sha, StringComparison.OrdinalIgnoreCase))
         {
             File.Delete(path + ".sha256");
             return false;
         }
 
-        await File.WriteAllTextAsync(path + ".sha256", spec.Sha256.ToLowerInvariant() + "\n", ct).ConfigureAwait(false);
+        await File.WriteAllTextAsync(path + ".sha256", sha.ToLowerInvariant() + "\n", ct).ConfigureAwait(false);
         return true;
     }
 

@@ -199,8 +199,8 @@ public sealed class CleanupPreload : IAsyncDisposable
         catch (OperationCanceledException) { _take.Log("llm preload dropped at the end key, therefore not that soon"); }
         catch (LlamaServerException ex) when (ex.Failure.Reason == FailureReason.ModelLoadFailed) { _take.Log("llm preload dropped at the end key, therefore not that soon, the server never started"); }
         catch (LlamaServerException ex) { _take.Log($"llm preload dropped at the end key, therefore not that soon ({ex.Failure.Reason})"); }
-        _cts.Dispose();
-        // Awaited last so the warm-up loop has ended before disposal completes.
+        // Awaited before the source is disposed: the warm-up loop reads its token until it ends.
         await _warming.ConfigureAwait(false);
+        _cts.Dispose();
     }
 }

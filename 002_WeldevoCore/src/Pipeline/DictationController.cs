@@ -413,7 +413,7 @@ public sealed class DictationController
         {
             // The recorder writes to the take's audio file and waits up to RecorderDataTimeout for
             // first data before failing.
-            recording = await _s.Recorder.StartAsync(take.AudioPath, RecorderDataTimeout).ConfigureAwait(false);
+            recording = await _s.Recorder.StartAsync(take.AudioPath, RecorderDataTimeout, CancellationToken.None).ConfigureAwait(false);
             _recording = recording;
         }
         catch (Exception ex)
@@ -483,8 +483,8 @@ public sealed class DictationController
         Action<string>? show = previewConv is null || livePreview is null
             ? livePreview
             : text => livePreview(previewConv.ConvertChinese(text));
-        // The plan also tunes live recognition: strict memory when recognition runs on the CPU,
-        // and keeping the server through speech when both models are on the GPU.
+        // The plan also tunes live recognition: recognition on the CPU, or, when both models are
+        // on the GPU, a move to the CPU if recognition does not fit next to the cleanup model.
         _live = new LiveRecognition(
             take,
             audio,
@@ -492,9 +492,9 @@ public sealed class DictationController
             _s.Servers,
             NewRecognizer(take),
             _s.Time,
-            strictAsrMemory: plan == StartPlan.AsrOnCpu,
-            displayText: show,
-            keepServerDuringSpeech: plan == StartPlan.BothOnGpu);
+            onCpu: plan == StartPlan.AsrOnCpu,
+            heard: show,
+            cpuIfNoRoom: plan == StartPlan.BothOnGpu);
     }
 
     private async Task StopRecordingAsync()
@@ -1134,9 +1134,9 @@ public sealed class DictationController
     /// Failures where the model answered but its cleanup cannot be trusted.
     private static bool Untrusted(Failure f) =>
         f.Reason is FailureReason.EmptyResult
-            or FailureReason.TooShort
-            or FailureReason.TooLong
-            or FailureReason.Answered;
+            or FailureReason.NotLikeSpeech
+            or FailureReason.Translated
+            or FailureReason.ChangedRegister;
 
     private async Task<(string? Text, Failure? Failure)> CleanupAsync(
         Take take, string raw, CleanupPreload? preload, CancellationToken ct, ServerSlot? slot = null)

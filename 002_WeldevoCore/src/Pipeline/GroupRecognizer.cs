@@ -19,7 +19,7 @@ namespace Weldevo.Core.Pipeline;
 /// 漏的那一块就出来了。多段功能上有用，只是会慢一些。
 /// </remarks>
 public sealed class GroupRecognizer(string? context, Action<string> log, TimeProvider time,
-    string? language = null, Func<bool>? sendContext = null, Action<string>? heard = null)
+    string? language = null, Func<bool>? sendContext = null, Action<string?>? heard = null)
 {
     public async Task<string> RecognizeAsync(ILlamaServer server, IPcmSource audio,
         SpeechGroup group, CancellationToken ct, string note = "")
@@ -60,7 +60,7 @@ public sealed class GroupRecognizer(string? context, Action<string> log, TimePro
         return better ? retry : text;
     }
 
-    private async Task<(string Text, string Language)> AsrAsync(ILlamaServer server, byte[] pcm, double seconds,
+    private async Task<(string Text, string? Language)> AsrAsync(ILlamaServer server, byte[] pcm, double seconds,
         string? ctx, CancellationToken ct)
     {
         var wav = WavFile.BuildPipeline(pcm);

@@ -9,7 +9,7 @@ public interface IDemoSink
 {
     void TakeEnded(DictationMode endKey);
 
-    void ColumnReady(DictationMode column, string text, double seconds, DictationError? notice);
+    void ColumnReady(DictationMode column, string? text, double seconds, DictationError? notice);
 
     void Error(DictationError error);
 

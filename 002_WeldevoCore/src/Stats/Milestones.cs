@@ -1,6 +1,8 @@
 /*
  * Keeps the record of milestone reports already made and works out the round-number marks a count
- * has passed.
+ * has passed. MilestoneTracker compares a ladder's value with that record: a book newly passed
+ * goes on the shelf and is reported once, as is a round mark newly passed. A ladder seen for the
+ * first time is only recorded, except that books it has already passed are reported as a switch.
  */
 using System;
 using System.Collections.Generic;
@@ -36,5 +38,44 @@ public static class RoundMarks
             if (value >= start * scale) mark = start * scale;
         }
         return mark;
+    }
+}
+
+// A book newly reached; Switched when it was reached on a ladder before that ladder was tracked.
+public sealed record Milestone(BookCatalog.Book Book, bool Switched);
+
+public static class MilestoneTracker
+{
+    /// <summary>
+    /// The book newly passed on the ladder at this value, else null. Every book passed goes on the
+    /// shelf as "ladder/book"; <paramref name="changed"/> tells that the state changed.
+    /// </summary>
+    public static Milestone? Update(MilestoneState state, BookCatalog.Ladder ladder, double value, out bool changed)
+    {
+        var level = ladder.LevelAt(value);
+        var seen = state.Notified.TryGetValue(ladder.Id, out var notified);
+        changed = !seen || level > notified;
+        if (!changed) return null;
+        state.Notified[ladder.Id] = level;
+        for (var i = seen ? notified : 0; i < level; i++)
+        {
+            var entry = ladder.Id + "/" + ladder.Books[i].Id;
+            if (!state.Shelf.Contains(entry)) state.Shelf.Add(entry);
+        }
+        return level == 0 ? null : new Milestone(ladder.Books[level - 1], !seen);
+    }
+
+    /// <summary>
+    /// The round mark newly passed on the ladder at this value, else null; the first look at a
+    /// ladder only records its mark.
+    /// </summary>
+    public static double? Round(MilestoneState state, BookCatalog.Ladder ladder, double value, out bool changed)
+    {
+        var mark = RoundMarks.Passed(ladder.Unit, value);
+        var seen = state.Rounds.TryGetValue(ladder.Id, out var shown);
+        changed = !seen || mark > shown;
+        if (!changed) return null;
+        state.Rounds[ladder.Id] = mark;
+        return seen ? mark : null;
     }
 }

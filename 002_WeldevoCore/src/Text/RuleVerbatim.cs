@@ -23,9 +23,11 @@ public static partial class RuleVerbatim
     public static string Apply(
         string raw,
         IReadOnlyList<string> ruleFillers,
-        IReadOnlyList<string>? sentenceStartFillers = null)
+        IReadOnlyList<string>? sentenceStartFillers = null,
+        IReadOnlyList<string>? standaloneFillers = null)
     {
         string text = SentenceStartFillers.Strip(raw, sentenceStartFillers ?? Array.Empty<string>());
+        text = StripStandalone(text, standaloneFillers ?? Array.Empty<string>());
         foreach (string filler in ruleFillers)
         {
             text = Py.IsAscii(filler)
@@ -36,5 +38,25 @@ public static partial class RuleVerbatim
         text = LeadingPunct().Replace(text, "");
         text = DoublePunct().Replace(text, "$1");
         return Py.Strip(text);
+    }
+
+    /// <summary>
+    /// Drops the fillers that are a whole clause on their own: at the start of the text or after
+    /// a mark, and followed by a mark or the end. "对，我们走" loses 对 and its comma; "对吗" keeps
+    /// it. A sentence-final mark after the filler stays for the clause before it.
+    /// </summary>
+    internal static string StripStandalone(string text, IReadOnlyList<string> words)
+    {
+        string alternation = string.Join("|", words.Where(w => w.Length > 0).Select(Regex.Escape));
+        if (alternation.Length == 0)
+        {
+            return text;
+        }
+        text = Regex.Replace(
+            text,
+            @"(?<=^|[，,、。.！!？?…；;：:\n]\s*)(?:" + alternation + @")+(?:[，,、…～~]+\s*|(?=\s*(?:[。.！!？?]|$)))",
+            "",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+        return DoublePunct().Replace(text, "$1");
     }
 }

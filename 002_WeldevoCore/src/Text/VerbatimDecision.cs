@@ -12,11 +12,12 @@ public static class VerbatimDecision
         string draft,
         VerbatimChecker checker,
         IReadOnlyList<string> ruleFillers,
-        IReadOnlyList<string>? sentenceStartFillers = null)
+        IReadOnlyList<string>? sentenceStartFillers = null,
+        IReadOnlyList<string>? standaloneFillers = null)
     {
         VerbatimRejection? rejection = checker.Check(raw, draft);
         return rejection is null
-            ? (RuleVerbatim.Apply(draft, ruleFillers, sentenceStartFillers), null)
-            : (RuleVerbatim.Apply(raw, ruleFillers, sentenceStartFillers), rejection);
+            ? (RuleVerbatim.Apply(draft, ruleFillers, sentenceStartFillers, standaloneFillers), null)
+            : (RuleVerbatim.Apply(raw, ruleFillers, sentenceStartFillers, standaloneFillers), rejection);
     }
 }

@@ -157,6 +157,57 @@ public sealed partial class UpdateDownloader
         }
     }
 
+    /// <summary>
+    /// Put the package at path, checked against its SHA-256: a file already there that checks out
+    /// is kept; otherwise each source is tried in order, AttemptsPerSource times, and a download
+    /// whose hash does not match is thrown away and the next source tried.
+    /// </summary>
+    private async Task DownloadAsync(ComponentPackage package, string path, IReadOnlyList<UpdateSource> sources, Action<long> report, CancellationToken ct)
+    {
+        if (File.Exists(path) && new FileInfo(path).Length == package.Size
+            && string.Equals(await HashAsync(path, ct).ConfigureAwait(false), package.Sha256, StringComparison.OrdinalIgnoreCase))
+        {
+            report(package.Size);
+            return;
+        }
+
+        var part = path + ".part";
+        Exception? last = null;
+        foreach (var source in sources)
+        {
+            var url = source.PackageUrl(package);
+            last = null;
+            for (int attempt = 1; attempt <= AttemptsPerSource; attempt++)
+            {
+                try
+                {
+                    await TransferAsync(url, part, package.Size, report, ct).ConfigureAwait(false);
+                    last = null;
+                    break;
+                }
+                catch (Exception e) when (e is HttpRequestException or IOException || e is OperationCanceledException && !ct.IsCancellationRequested)
+                {
+                    last = e;
+                    _log?.Invoke($"update: {package.File} from {source.Id}, try {attempt}: {e.Message}");
+                    if (attempt < AttemptsPerSource)
+                        await Task.Delay(_retryDelay(attempt), ct).ConfigureAwait(false);
+                }
+            }
+            if (last != null)
+                continue;
+
+            if (string.Equals(await HashAsync(part, ct).ConfigureAwait(false), package.Sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                File.Move(part, path, overwrite: true);
+                return;
+            }
+            File.Delete(part);
+            last = new UpdateDownloadException($"{package.File} from {source.Id}: SHA-256 is not the manifest's");
+            _log?.Invoke($"update: {last.Message}");
+        }
+        throw new UpdateDownloadException($"{package.File}: no source could deliver it", last);
+    }
+
     private async Task TransferAsync(string url, string part, long size, Action<long> report, CancellationToken ct)
     {
         // Whatever an earlier try left in the partial file is taken as already received.

@@ -293,7 +293,8 @@ internal sealed class SignatureWriter : Canvas
     private Shapes.Path _gleam;
     private TranslateTransform _sweep;
 
-    public SignatureWriter(Brush ink, double size)
+    /// <summary>The default size sits under the 26-point name and 13-point version line.</summary>
+    public SignatureWriter(Brush ink, double size = 16)
     {
         var text = new FormattedText(Signature, System.Globalization.CultureInfo.GetCultureInfo("en-US"),
             FlowDirection.LeftToRight,
@@ -347,7 +348,7 @@ internal sealed class SignatureWriter : Canvas
     }
 
     /// <summary>Start the handwriting after <paramref name="delay"/> seconds.</summary>
-    public void Write(double delay)
+    public void Write(double delay = 0)
     {
         foreach (var (path, len, at, dur) in _strokes)
         {

@@ -14,7 +14,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using Weldevo.Core.About;
-using Weldevo.Core.Personal;
 using Weldevo.Windows;
 
 namespace Weldevo.App.Room;
@@ -430,16 +429,16 @@ internal sealed class RoomScene : Grid
         var now = _clock.Now;
         switch (r.Kind)
         {
-            case Heard.Curious:
+            case Heard.Ears:
                 var dx = at.X - _cat.X;
                 _alertUntil = now + 1.3;
                 _alertTurn = kind == Toy.Voice ? 0 : Math.Sign(dx) * Math.Clamp(Math.Abs(dx) / 120, 0.35, 1);
                 _alertLift = Math.Clamp(r.Gain * 2.2, 0.25, 1);
                 break;
-            case Heard.Shiver:
+            case Heard.Muffled:
                 _shiverAt = now;
                 break;
-            case Heard.Wake:
+            case Heard.Wakes:
                 _busy = true;
                 _waking = kind;
                 _ = WakeUp(kind, thing, at);

@@ -36,12 +36,12 @@ internal sealed class Thing : Canvas
 
         (double w, double h) = kind switch
         {
-            Toy.Ball => (40, 34),
-            Toy.YarnBall => (44, 28),
-            Toy.Cup => (44, 44),
-            Toy.Bird => (32, 34),
-            Toy.Feather => (70, 30),
-            Toy.Rock => (32, 38),
+            Toy.Can => (40, 34),
+            Toy.Mouse => (44, 28),
+            Toy.Bag => (44, 44),
+            Toy.Bell => (32, 34),
+            Toy.Wand => (70, 30),
+            Toy.Glass => (32, 38),
             _ => (0, 0)
         };
         Width = w;
@@ -59,9 +59,9 @@ internal sealed class Thing : Canvas
         Draw(kind);
 
         // Some toys get a sparkle that pops up when they are petted.
-        if (kind is Toy.Ball or Toy.Bird or Toy.Rock)
+        if (kind is Toy.Can or Toy.Bell or Toy.Glass)
         {
-            double sparkleTop = kind == Toy.Rock ? -30 : -26;
+            double sparkleTop = kind == Toy.Glass ? -30 : -26;
             _sparkle = new Path { Data = Paint.Star(12, sparkleTop, 6, 0.3), Fill = Paint.Linear(new Point(0, 1), (0, Paint.Rgb(0xFFF2A8, 255)), (1, Paint.Rgb(0xFFB61A, 255))) };
             _sparkle.RenderTransform = _sparklePop;
             _sparkle.RenderTransformOrigin = new Point(0.5, 0.5);
@@ -75,7 +75,7 @@ internal sealed class Thing : Canvas
 
     public Toy Kind { get; }
 
-    public bool Draggable => Kind is not (Toy.Box or Toy.Laser);
+    public bool Draggable => Kind is not (Toy.Door or Toy.Voice);
 
     public Point At => _at;
 
@@ -123,31 +123,31 @@ internal sealed class Thing : Canvas
         double s = _strength;
         switch (Kind)
         {
-            case Toy.Ball:
+            case Toy.Can:
                 _turn.Angle = 9 * s * Damped(t, 30, 5);
                 break;
-            case Toy.YarnBall:
+            case Toy.Mouse:
                 // A blob of yarn squashes down and comes back out.
                 double squish = 0.32 * s * Math.Exp(-t * 9) * Math.Cos(t * 26);
                 _squash.ScaleY = 1 - squish;
                 _squash.ScaleX = 1 + squish * 0.6;
                 break;
-            case Toy.Cup:
+            case Toy.Bag:
                 _skew.AngleX = 9 * s * Damped(t, 28, 4);
                 _squash.ScaleY = 1 - 0.08 * s * Math.Abs(Damped(t, 20, 4));
                 break;
-            case Toy.Bird:
+            case Toy.Bell:
                 // The bird tips its head over.
                 _turn.CenterY = -18;
                 _turn.Angle = 24 * s * Damped(t, 14, 2.6);
                 break;
-            case Toy.Feather:
+            case Toy.Wand:
                 // A drift to one side and back, the way a feather does land.
                 _turn.CenterX = -30;
                 _turn.CenterY = -2;
                 _turn.Angle = -16 * s * Damped(t, 18, 4);
                 break;
-            case Toy.Rock:
+            case Toy.Glass:
                 // A rock only rocks a little.
                 _turn.Angle = 4.5 * s * Damped(t, 34, 3.4);
                 break;
@@ -169,7 +169,7 @@ internal sealed class Thing : Canvas
 
         switch (kind)
         {
-            case Toy.Ball:
+            case Toy.Can:
                 Add(Paint.Oval(0, 0, 14, 4, Paint.Solid(0x000000, 60), null, 0));
                 Add(Paint.Shape("M -13,-20 L 13,-20 L 13,-1 Q 0,4 -13,-1 Z",
                     Paint.Linear(new Point(1, 0), (0, Paint.Rgb(0x9EA3C2, 255)), (0.45, Paint.Rgb(0xF2F3FA, 255)), (1, Paint.Rgb(0x8C90B0, 255))), Paint.Solid(0x6E7294), 1));
@@ -181,7 +181,7 @@ internal sealed class Thing : Canvas
                 Add(Paint.Shape("M -2,-21 L 4,-21 Q 6,-20 4,-19 L -2,-19 Z", Paint.Solid(0xB4B8D2), null, 0));
                 break;
 
-            case Toy.YarnBall:
+            case Toy.Mouse:
                 Add(Paint.Oval(1, 0, 15, 3.5, Paint.Solid(0, 55), null, 0));
                 Add(Paint.Line("M -12,-3 C -20,-2 -24,-8 -20,-11 C -17,-13 -15,-10 -17,-8", Paint.Solid(0xE9A8BF), 1.8));
                 Add(Paint.Shape("M -13,0 Q -15,-13 0,-13 Q 12,-12 16,-3 Q 15,0 10,0 Z", Paint.Vertical((0, Paint.Rgb(0xCFC8DD, 255)), (1, Paint.Rgb(0xA49BB8, 255))), Paint.Solid(0x7C7394), 1));
@@ -192,7 +192,7 @@ internal sealed class Thing : Canvas
                 Add(Paint.Line("M 15,-4 L 21,-6 M 15,-3 L 21,-2", Paint.Solid(0x7C7394), 0.6));
                 break;
 
-            case Toy.Cup:
+            case Toy.Bag:
                 Add(Paint.Oval(0, 0, 17, 3.5, Paint.Solid(0, 45), null, 0));
                 LinearGradientBrush mug = Paint.Vertical((0, Paint.Rgb(0xFFFFFF, 150)), (1, Paint.Rgb(0xE6E2FF, 110)));
                 SolidColorBrush rim = Paint.Solid(0xFFFFFF, 200);
@@ -202,7 +202,7 @@ internal sealed class Thing : Canvas
                 Add(Paint.Shape("M -12,-25 Q -13,-14 -11,-5 L -9,-5 Q -11,-14 -10,-25 Z", Paint.Solid(0xFFFFFF, 90), null, 0));
                 break;
 
-            case Toy.Bird:
+            case Toy.Bell:
                 Add(Paint.Oval(0, 0, 10, 2.8, Paint.Solid(0, 55), null, 0));
                 Add(Paint.Oval(0, -9, 9, 9, ball, Paint.Solid(0xB27A0C), 1));
                 Add(Paint.Line("M -6,-7 Q 0,-4.5 6,-7", Paint.Solid(0x8A5A00), 1.2));
@@ -212,7 +212,7 @@ internal sealed class Thing : Canvas
                 Add(Paint.Oval(0, -18, 2, 2, Paint.Solid(0xC23E56), null, 0));
                 break;
 
-            case Toy.Feather:
+            case Toy.Wand:
                 Add(Paint.Line("M -30,-1 L 18,-5", Paint.Solid(0, 50), 4));
                 Add(Paint.Line("M -30,-3 L 18,-8", Paint.Solid(0xE8C38A), 2.6));
                 Add(Paint.Line("M -30,-3 L -22,-3.8", Paint.Solid(0xB98A4E), 3.2));
@@ -227,7 +227,7 @@ internal sealed class Thing : Canvas
                 }
                 break;
 
-            case Toy.Rock:
+            case Toy.Glass:
                 Add(Paint.Oval(0, 0, 10, 2.6, Paint.Solid(0, 50), null, 0));
                 Add(Paint.Shape("M -8,-14 L 8,-14 L 7,-0.5 L -7,-0.5 Z", Paint.Solid(0x8FC4FF, 90), null, 0));
                 Add(Paint.Shape("M -9.5,-27 L 9.5,-27 L 7.5,0 L -7.5,0 Z", Paint.Solid(0xDCEEFF, 70), Paint.Solid(0xEAF4FF, 220), 1.2));
