@@ -3,6 +3,7 @@ using Weldevo.Core.Audio;
 using Weldevo.Core.Config;
 using Weldevo.Core.Llm;
 using Weldevo.Core.Pipeline;
+using Weldevo.Core.Text;
 using Weldevo.Core.Vad;
 using Xunit;
 
@@ -89,7 +90,8 @@ sealed class Rig : IDisposable
     public readonly StatusLog Status = new();
     public readonly DictationController Controller;
 
-    public Rig(ILlamaServerHost servers, IRecorder? recorder = null, ISpeechDetector? detector = null)
+    public Rig(ILlamaServerHost servers, IRecorder? recorder = null, ISpeechDetector? detector = null, bool livePreview = false,
+        RecognitionLanguage language = RecognitionLanguage.Auto)
     {
         Keys = new(Clipboard);
         Takes = new TakeStore(Dir, TimeProvider.System, () => new RetentionPolicy(5, true));
@@ -99,7 +101,9 @@ sealed class Rig : IDisposable
             new DictationServices(
                 recorder ?? new WavRecorder(new short[16000], live: false),
                 detector ?? new WholeTake(),
-                servers, Clipboard, Keys, Status, new Ready(), new NoPrewarm(), Takes, TimeProvider.System));
+                servers, Clipboard, Keys, Status, new Ready(), new NoPrewarm(), Takes, TimeProvider.System,
+                LivePreview: () => livePreview),
+            language: () => language);
     }
 
     /// Presses the key twice and waits for the pipeline.
@@ -199,11 +203,13 @@ sealed class RecordingKeys(RecordingClipboard clipboard) : IPasteKeys
 sealed class StatusLog : IStatusSink
 {
     public readonly List<DictationError> Errors = [];
+    public readonly List<string> Previews = [];
     public int CancelledCount;
     public void ShowStatus(DictationStatus status) { }
     public void ClearStatus() { }
     public void ReportError(DictationError error) => Errors.Add(error);
     public void Cancelled() => CancelledCount++;
+    public void Heard(string text) { lock (Previews) Previews.Add(text); }
 }
 
 sealed class Ready : IModelCatalog
