@@ -45,6 +45,8 @@ public sealed partial class LiveRecognition
 
     private async Task<string> RecognizeAsync(SpeechGroup group, Task before)
     {
+        // Leaves the loop's lock at once, then waits for the group before, however it ended.
+        await Task.Yield();
         await Task.WhenAny(before).ConfigureAwait(false);
         try
         {
