@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Weldevo.Core.Config;
@@ -17,6 +15,8 @@ public sealed class ModelDownloadTests : IDisposable
     readonly string _dir = Directory.CreateTempSubdirectory("weldevo-models-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
+
+    static DownloadSource Source(FileHost host, string id) => new(id, id, s => host.Url(s.File));
 
     static byte[] Bytes(int n, int seed) { var b = new byte[n]; new Random(seed).NextBytes(b); return b; }
 
@@ -38,7 +38,7 @@ public sealed class ModelDownloadTests : IDisposable
         Directory.CreateDirectory(store.ModelDir);
         File.WriteAllBytes(store.PathOf(asrSpec) + ".part", asr[..1_000_000]);
 
-        await Downloader(store).DownloadAsync(ModelDownloader.DownloadOrder(store.Specs), host.Source("local"), null, default);
+        await Downloader(store).DownloadAsync(ModelDownloader.DownloadOrder(store.Specs), Source(host, "local"), null, default);
 
         Assert.True(store.AllReady());
         Assert.Equal(ModelFileStatus.Ready, store.StatusOf(asrSpec));
@@ -54,7 +54,7 @@ public sealed class ModelDownloadTests : IDisposable
         var spec = Spec(ModelRoles.Asr, asr);
         using var bad = new FileHost(new() { ["asr.bin"] = Bytes(200_000, 4) });
         using var good = new FileHost(new() { ["asr.bin"] = asr });
-        DownloadSource from = bad.Source("bad"), other = good.Source("good");
+        DownloadSource from = Source(bad, "bad"), other = Source(good, "good");
         var store = Store(spec);
         var downloader = Downloader(store);
 
@@ -92,7 +92,7 @@ public sealed class ModelDownloadTests : IDisposable
         using var other = new FileHost(new() { ["asr.bin"] = Bytes(4000, 8) });
         var store = Store(spec);
 
-        var wrong = await Downloader(store).CheckSizesAsync([same.Source("same"), other.Source("other")], [spec], TimeSpan.FromSeconds(5), default);
+        var wrong = await Downloader(store).CheckSizesAsync([Source(same, "same"), Source(other, "other")], [spec], TimeSpan.FromSeconds(5), default);
 
         Assert.Equal(new[] { "other/asr" }, wrong);
     }
@@ -106,7 +106,7 @@ public sealed class ModelDownloadTests : IDisposable
         var store = Store(llmSpec, smallSpec);
         store.PendingKey = CleanupModels.Small;
 
-        await Downloader(store).DownloadAsync(ModelDownloader.DownloadOrder(store.DownloadSpecs), host.Source("local"), null, default);
+        await Downloader(store).DownloadAsync(ModelDownloader.DownloadOrder(store.DownloadSpecs), Source(host, "local"), null, default);
 
         Assert.Equal(CleanupModels.Standard, store.CleanupKey);
         Assert.True(store.IsReady(store.Pending!));
@@ -146,65 +146,4 @@ public sealed class ModelDownloadTests : IDisposable
         Assert.Equal(Spec(ModelRoles.Vad, silero).Sha256, config.Model(ModelRoles.Vad).Sha256);
         Assert.Equal(silero.Length, config.Model(ModelRoles.Vad).Size);
     }
-}
-
-// A download host on 127.0.0.1 (an ephemeral port) serving files by name, with byte ranges.
-// Requests records "name range" for every request it answers.
-sealed class FileHost : IDisposable
-{
-    readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-    readonly Dictionary<string, byte[]> _files;
-    public readonly List<string> Requests = [];
-
-    public FileHost(Dictionary<string, byte[]> files)
-    {
-        _files = files;
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
-    }
-
-    public DownloadSource Source(string id) =>
-        new(id, id, s => $"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/{s.File}");
-
-    async Task ServeAsync()
-    {
-        while (true)
-        {
-            TcpClient client;
-            try { client = await _listener.AcceptTcpClientAsync(); } catch { return; }
-            _ = Task.Run(() => AnswerAsync(client));
-        }
-    }
-
-    async Task AnswerAsync(TcpClient client)
-    {
-        using var _ = client;
-        var stream = client.GetStream();
-        var reader = new StreamReader(stream, Encoding.ASCII);
-        var name = (await reader.ReadLineAsync())!.Split(' ')[1].TrimStart('/');
-        string? range = null;
-        for (string? line; !string.IsNullOrEmpty(line = await reader.ReadLineAsync());)
-            if (line.StartsWith("Range:", StringComparison.OrdinalIgnoreCase)) range = line[6..].Trim();
-        lock (Requests) Requests.Add(name + " " + range);
-
-        var body = _files[name];
-        long from = 0, to = body.Length - 1;
-        if (range is not null)
-        {
-            var parts = range["bytes=".Length..].Split('-');
-            from = long.Parse(parts[0]);
-            if (parts[1].Length > 0) to = long.Parse(parts[1]);
-        }
-        var head = range is null
-            ? $"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\n"
-            : $"HTTP/1.1 206 Partial Content\r\nContent-Range: bytes {from}-{to}/{body.Length}\r\nContent-Length: {to - from + 1}\r\n";
-        try
-        {
-            await stream.WriteAsync(Encoding.ASCII.GetBytes(head + "Connection: close\r\n\r\n"));
-            await stream.WriteAsync(body.AsMemory((int)from, (int)(to - from + 1)));
-        }
-        catch (IOException) { }
-    }
-
-    public void Dispose() => _listener.Stop();
 }

@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Weldevo.Core.Update;
@@ -17,6 +15,8 @@ public sealed class UpdateTests : IDisposable
     readonly HttpClient _http = new();
 
     public void Dispose() { _http.Dispose(); _key.Dispose(); Directory.Delete(_dir, true); }
+
+    static UpdateSource Source(FileHost host, string id) => new(id, host.Url("update.json"), p => host.Url(p.File));
 
     string PublicKey => Convert.ToBase64String(_key.ExportSubjectPublicKeyInfo());
 
@@ -63,14 +63,14 @@ public sealed class UpdateTests : IDisposable
         File.WriteAllText(Path.Combine(program, UpdateManifest.LocalFile), installed.ToJson());
         var (latest, zip) = Latest();
         var json = Encoding.UTF8.GetBytes(latest.ToJson());
-        using var host = new UpdateHost(new()
+        using var host = new FileHost(new()
         {
             ["update.json"] = json,
             ["update.json.sig"] = Encoding.ASCII.GetBytes(ManifestSignature.Sign(json, _key)),
             ["app.zip"] = zip,
         });
 
-        var found = await new UpdateChecker(_http, [host.Source("local")], publicKey: PublicKey).FetchAsync(default);
+        var found = await new UpdateChecker(_http, [Source(host, "local")], publicKey: PublicKey).FetchAsync(default);
         Assert.Equal("1.1.0", found!.Manifest.Version);
         var needed = UpdateDiff.Needed(installed, found.Manifest);
         var files = await Downloader().PrepareAsync(found.Manifest, needed, [found.Source], null, default);
@@ -93,12 +93,12 @@ public sealed class UpdateTests : IDisposable
         var json = Encoding.UTF8.GetBytes(Latest().Item1.ToJson());
         var signature = Encoding.ASCII.GetBytes(ManifestSignature.Sign(json, _key));
         var altered = Encoding.UTF8.GetBytes(Latest().Item1.ToJson().Replace("1.1.0", "1.1.1"));
-        using var tampered = new UpdateHost(new() { ["update.json"] = altered, ["update.json.sig"] = signature });
-        using var signed = new UpdateHost(new() { ["update.json"] = json, ["update.json.sig"] = signature });
+        using var tampered = new FileHost(new() { ["update.json"] = altered, ["update.json.sig"] = signature });
+        using var signed = new FileHost(new() { ["update.json"] = json, ["update.json.sig"] = signature });
 
         // Bytes changed after signing, and the program's own key against the test's signature.
-        Assert.Null(await new UpdateChecker(_http, [tampered.Source("t")], publicKey: PublicKey).FetchAsync(default));
-        Assert.Null(await new UpdateChecker(_http, [signed.Source("s")]).FetchAsync(default));
+        Assert.Null(await new UpdateChecker(_http, [Source(tampered, "t")], publicKey: PublicKey).FetchAsync(default));
+        Assert.Null(await new UpdateChecker(_http, [Source(signed, "s")]).FetchAsync(default));
     }
 
     [Fact]
@@ -106,15 +106,15 @@ public sealed class UpdateTests : IDisposable
     {
         var (latest, zip) = Latest();
         var needed = UpdateDiff.Needed(Installed(), latest);
-        using var bad = new UpdateHost(new() { ["app.zip"] = Zip("app.dll", "app 6.6") });
-        using var good = new UpdateHost(new() { ["app.zip"] = zip });
+        using var bad = new FileHost(new() { ["app.zip"] = Zip("app.dll", "app 6.6") });
+        using var good = new FileHost(new() { ["app.zip"] = zip });
 
-        await Assert.ThrowsAsync<UpdateDownloadException>(() => Downloader().PrepareAsync(latest, needed, [bad.Source("bad")], null, default));
+        await Assert.ThrowsAsync<UpdateDownloadException>(() => Downloader().PrepareAsync(latest, needed, [Source(bad, "bad")], null, default));
         Assert.Empty(Directory.GetFiles(Path.Combine(_dir, "staging", "1.1.0", "packages")));
 
         // A source that fails is tried three times before the next; one with a wrong file once.
-        using var gone = new UpdateHost(new());
-        var files = await Downloader().PrepareAsync(latest, needed, [gone.Source("gone"), bad.Source("bad"), good.Source("good")], null, default);
+        using var gone = new FileHost(new());
+        var files = await Downloader().PrepareAsync(latest, needed, [Source(gone, "gone"), Source(bad, "bad"), Source(good, "good")], null, default);
         Assert.Equal("app 1.1", File.ReadAllText(Path.Combine(files, "app.dll")));
         Assert.Equal(3, gone.Requests.Count);
         Assert.Equal(2, bad.Requests.Count);
@@ -135,53 +135,4 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal(["app.dll", "new.dll", "old.dll"], UpdateDiff.Changes(installed, latest).Select(c => c.Path));
         Assert.Null(UpdateDiff.Changes(installed, latest)[^1].New);
     }
-}
-
-// Serves fixed files over HTTP on 127.0.0.1 at an ephemeral port; anything else is a 404.
-sealed class UpdateHost : IDisposable
-{
-    readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-    readonly Dictionary<string, byte[]> _files;
-    public readonly List<string> Requests = [];
-
-    public UpdateHost(Dictionary<string, byte[]> files)
-    {
-        _files = files;
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
-    }
-
-    string Prefix => $"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/";
-
-    public UpdateSource Source(string id) => new(id, Prefix + "update.json", p => Prefix + p.File);
-
-    async Task ServeAsync()
-    {
-        while (true)
-        {
-            TcpClient client;
-            try { client = await _listener.AcceptTcpClientAsync(); } catch { return; }
-            _ = Task.Run(() => AnswerAsync(client));
-        }
-    }
-
-    async Task AnswerAsync(TcpClient client)
-    {
-        using var _ = client;
-        var stream = client.GetStream();
-        var reader = new StreamReader(stream, Encoding.ASCII);
-        var name = (await reader.ReadLineAsync())!.Split(' ')[1].TrimStart('/').Split('?')[0];
-        while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
-        lock (Requests) Requests.Add(name);
-        var body = _files.GetValueOrDefault(name);
-        var head = body is null ? "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n" : $"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\n";
-        try
-        {
-            await stream.WriteAsync(Encoding.ASCII.GetBytes(head + "Connection: close\r\n\r\n"));
-            if (body is not null) await stream.WriteAsync(body);
-        }
-        catch (IOException) { }
-    }
-
-    public void Dispose() => _listener.Stop();
 }
