@@ -1595,8 +1595,9 @@ public partial class SettingsWindow : Window
             chip.SetResourceReference(Border.BackgroundProperty, "ControlFillColorDefaultBrush");
             VocabChips.Children.Add(chip);
 
-            // The first word at or after the one asked for, by ordinal comparison.
-            if (focusNear is not null && string.CompareOrdinal(word, focusNear) >= 0 && focusTarget is null)
+            // The word asked for (the one that slid into the removed word's place); the list is
+            // not sorted, so an "at or after" comparison could land on an earlier word.
+            if (focusNear is not null && word == focusNear && focusTarget is null)
             {
                 focusTarget = remove;
             }

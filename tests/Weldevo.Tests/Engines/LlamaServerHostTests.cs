@@ -50,7 +50,7 @@ public class LlamaServerHostTests
         using var _ = StandIn.Failing(mode);
         try
         {
-            await using ILlamaServer server = await StandIn.Host(dir, TimeSpan.FromSeconds(1))
+            await using ILlamaServer server = await StandIn.Host(dir, mode == "never" ? TimeSpan.FromSeconds(1) : null)
                 .StartAsync(new ServerRequest(ServerRole.Asr, AsrRequest.ContextSize), Path.Combine(dir, "asr.log"), default);
             await server.ChatAsync(AsrRequest.Build(null, Tone(0.5, 0), 0.5), TimeSpan.FromSeconds(1), default);
         }
