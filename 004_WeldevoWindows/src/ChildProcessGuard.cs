@@ -19,7 +19,6 @@ public static class ChildProcessGuard
     /// <summary>Puts this process into a kill-on-close job. False when Windows refuses.</summary>
     public static unsafe bool Enable()
     {
-        if (_job != 0) return true;
         nint job = Native.CreateJobObjectW(0, null);
         if (job == 0) return false;
         var info = new Native.JOBOBJECT_EXTENDED_LIMIT_INFORMATION();

@@ -21,7 +21,6 @@ public sealed class MicrophoneLevelMeter : IDisposable
     readonly BufferedWaveProvider _buffer;
     readonly ISampleProvider _samples;
     readonly float[] _floats = new float[4096];
-    int _disposed;
 
     MicrophoneLevelMeter(MMDevice device)
     {
@@ -79,7 +78,6 @@ public sealed class MicrophoneLevelMeter : IDisposable
     /// <summary>Stops listening and waits for the capture thread, then closes the device.</summary>
     public void Dispose()
     {
-        if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
         _capture.Dispose();
         _device.Dispose();
     }
