@@ -353,7 +353,8 @@ public sealed class ModelDownloadService
         _ = WatchSpeedAsync(source, ct);
 
         // Outcomes map to states: a finished fetch gives Done, a cancellation gives Paused, a
-        // ModelDownloadException gives Failed with the hash flag and FailedEvent, and any other
+        // ModelDownloadException gives Failed with the hash flag and FailedEvent (or, for wrong
+        // bytes, a switch to the next source), and any other
         // exception gives Failed with the full exception logged.
         _running = Task.Run(async () =>
         {
@@ -375,9 +376,18 @@ public sealed class ModelDownloadService
             }
             catch (ModelDownloadException failed)
             {
+                // Wrong bytes move the fetch on to the next source that carries the file, named as a
+                // wrong-file switch; with none left the failure is reported.
+                DownloadSource? next = failed.HashMismatch
+                    ? DownloadPlan.NextAfterWrongFile(source, _tried, MissingSpecs, Speeds, Wrong) : null;
                 Finish(DownloadState.Failed, failed.Message, failed.HashMismatch);
 
-                _log("download: failed - " + failed.Message);
+                _log("download: failed - " + failed.Message + (next is null ? "" : "; switching to " + next.Id));
+                if (next is not null)
+                {
+                    _ui.BeginInvoke(new Action(() => { Switched = new SourceSwitch(next, source, true); StartFrom(next); }));
+                    return;
+                }
                 Raise(FailedEvent);
             }
             catch (Exception error)
