@@ -462,7 +462,8 @@ public sealed partial class LlamaServerHost : ILlamaServerHost
             // One source ends the request on ct, on the timeout or on abandon; its cancel tells a
             // deadline apart from the caller's ct.
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            deadline.CancelAfter(timeout);
+            // Until a first run's first reply has landed, the request gets the first-run extra.
+            deadline.CancelAfter(Volatile.Read(ref _firstAnswer) is null ? timeout : timeout + FirstRunReplyExtra);
             using CancellationTokenRegistration abandoned = abandon.Register(deadline.Cancel);
             try
             {
