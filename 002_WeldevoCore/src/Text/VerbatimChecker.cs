@@ -92,13 +92,7 @@ public sealed partial class VerbatimChecker
     /// </summary>
     public IReadOnlyList<Omission> Omissions(string raw, string output)
     {
-        if (_digits)
-        {
-            raw = Numerals.ToDigits(raw);
-            output = Numerals.ToDigits(output);
-        }
-        string rawN = Normalizer.VNorm(raw);
-        string outN = Normalizer.VNorm(output);
+        (string rawN, string outN) = Normalized(raw, output);
         List<Omission> found = new();
         foreach (Opcode op in new SequenceMatcher(rawN, outN, false).GetOpcodes())
         {
@@ -116,14 +110,21 @@ public sealed partial class VerbatimChecker
         return found;
     }
 
-    private VerbatimRejection? CheckAgainst(string raw, string output)
+    /// <summary>Both texts as they are compared: numbers in digits when asked, then normalized.</summary>
+    private (string Raw, string Output) Normalized(string raw, string output)
     {
         if (_digits)
         {
             raw = Numerals.ToDigits(raw);
             output = Numerals.ToDigits(output);
         }
-        (string rawN, string outN) = VocabMarks(Normalizer.VNorm(raw), Normalizer.VNorm(output));
+        return (Normalizer.VNorm(raw), Normalizer.VNorm(output));
+    }
+
+    private VerbatimRejection? CheckAgainst(string raw, string output)
+    {
+        (string rawN, string outN) = Normalized(raw, output);
+        (rawN, outN) = VocabMarks(rawN, outN);
         string rawT = rawN;
         if (outN.Length == 0)
         {
