@@ -79,7 +79,7 @@ public sealed class HardwareSurveyService
         var tier = await _runTier().ConfigureAwait(false);
         var gpus = HardwareProbe.Gpus();
         // The card the advisor picks is the one the llama server is pointed at.
-        long ram = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
+        long ram = HardwareProbe.RamBytes();
         var used = HardwareAdvisor.Assess(gpus, ram).Gpu?.Name;
         var found = gpus.Select(g => new SurveyGpu(g.Name, HardwareReport.GB(g.DedicatedBytes))).ToList();
         var disk = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(_modelFolder()))!);
