@@ -10,8 +10,6 @@ namespace Weldevo.Tests.Models;
 // kept in a ModelStore in a temporary folder.
 public sealed class ModelDownloadTests : IDisposable
 {
-    static string Root(string dir) => File.Exists(Path.Combine(dir, "Weldevo.sln")) ? dir : Root(Path.GetDirectoryName(dir)!);
-
     readonly string _dir = Directory.CreateTempSubdirectory("weldevo-models-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
@@ -136,7 +134,7 @@ public sealed class ModelDownloadTests : IDisposable
     [Fact]
     public void TheShippedConfigParsesAndNamesTheSileroFile()
     {
-        var root = Root(AppContext.BaseDirectory);
+        var root = Repo.Root;
         var config = DictationConfig.Load(Path.Combine(root, "003_WeldevoApp", "config.json"));
 
         foreach (var key in new[] { ModelRoles.Vad, ModelRoles.Asr, ModelRoles.AsrMmproj }.Concat(CleanupModels.All))

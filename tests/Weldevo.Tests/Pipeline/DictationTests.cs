@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
-using Weldevo.Core.Audio;
 using Weldevo.Core.Config;
 using Weldevo.Core.Pipeline;
 using Weldevo.Core.Text;
@@ -18,13 +16,11 @@ namespace Weldevo.Tests.Pipeline;
 [Collection(StandIn.Collection)]
 public class DictationTests
 {
-    static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
-
     [Fact]
     public async Task SpokenTakeIsRecognizedWhileSpeakingCleanedAndPasted()
     {
-        var recorder = new WavRecorder(Speech("We will meet in Berlin tomorrow."), live: true);
-        using var vad = new SileroVadModel(Path.Combine(Root(), ".deps", "silero", "silero_vad_v5.onnx"));
+        var recorder = new WavRecorder(Espeak.Speech("We will meet in Berlin tomorrow.", 0.5, 1.5), live: true);
+        using var vad = new SileroVadModel(Path.Combine(Repo.Root, ".deps", "silero", "silero_vad_v5.onnx"));
         string models = StandIn.Folder();
         using var rig = new Rig(StandIn.Host(models), recorder,
             new SpeechDetector(vad, DictationConfig.Parse(Rig.ConfigJson).Vad), livePreview: true, RecognitionLanguage.English);
@@ -41,24 +37,5 @@ public class DictationTests
         Assert.Matches(@"^Heard \d\.\d seconds with \d+ bursts? of sound at -\d+ dB\.$", pasted);
         Assert.Equal(pasted, rig.Status.Previews.Last());
         Directory.Delete(models, true);
-    }
-
-    /// espeak-ng's 22.05 kHz speech at 16 kHz, with half a second of silence before and 1.5 s after.
-    static short[] Speech(string text)
-    {
-        string wav = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
-        using (var espeak = Process.Start("espeak-ng", ["-w", wav, text])) espeak.WaitForExit();
-        var file = WavFile.Read(wav);
-        File.Delete(wav);
-        float[] said = file.ToMonoFloat();
-        int length = (int)((long)said.Length * 16000 / file.SampleRate);
-        var samples = new short[8000 + length + 24000];
-        for (int i = 0; i < length; i++)
-        {
-            double at = (double)i * file.SampleRate / 16000;
-            int j = Math.Min((int)at, said.Length - 2);
-            samples[8000 + i] = (short)(32767 * (said[j] + (said[j + 1] - said[j]) * (at - j)));
-        }
-        return samples;
     }
 }

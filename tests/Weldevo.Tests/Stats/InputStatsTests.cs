@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Weldevo.Core.Stats;
 using Xunit;
@@ -9,8 +8,7 @@ namespace Weldevo.Tests.Stats;
 // it, valued on a ladder of the shipped books/ladders.json, and a book reached is reported.
 public class InputStatsTests
 {
-    static string Ladders([CallerFilePath] string here = "")
-        => Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "..", "003_WeldevoApp", "books", "ladders.json");
+    static readonly string Ladders = Path.Combine(Repo.Root, "003_WeldevoApp", "books", "ladders.json");
 
     // InputStatsKeeper.FileData and its serializer options (the test project does not reach the App).
     sealed class FileData
@@ -32,7 +30,7 @@ public class InputStatsTests
     [Fact]
     public void TwoDeliveriesAddUpAndReachTheFirstBook()
     {
-        var catalog = BookCatalog.Load(Ladders());
+        var catalog = BookCatalog.Load(Ladders);
         var ladder = catalog.DefaultLadder("fr"); // no ladder lists French: the word ladder
         var day = new DateOnly(2026, 5, 4);
         var data = new FileData();
@@ -67,7 +65,7 @@ public class InputStatsTests
     [Fact]
     public void ALadderWithAnUnknownUnitIsRefused()
     {
-        var json = File.ReadAllText(Ladders()).Replace("\"unit\": \"ko\"", "\"unit\": \"coins\"");
+        var json = File.ReadAllText(Ladders).Replace("\"unit\": \"ko\"", "\"unit\": \"coins\"");
 
         Assert.Throws<InvalidDataException>(() => BookCatalog.Parse(json));
     }

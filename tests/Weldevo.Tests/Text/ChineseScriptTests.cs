@@ -6,9 +6,7 @@ namespace Weldevo.Tests.Text;
 // The OpenCC dictionaries come from the npm package opencc, fetched into .deps/opencc by .ci/run.
 public class ChineseScriptTests
 {
-    static readonly string Dictionaries = Path.Combine(Root(AppContext.BaseDirectory), ".deps", "opencc");
-
-    static string Root(string dir) => File.Exists(Path.Combine(dir, "Weldevo.sln")) ? dir : Root(Path.GetDirectoryName(dir)!);
+    static readonly string Dictionaries = Path.Combine(Repo.Root, ".deps", "opencc");
 
     [Fact]
     public void TaiwanScriptTakesThePhraseBeforeItsCharacters()
