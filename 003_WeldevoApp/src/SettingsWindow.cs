@@ -338,15 +338,17 @@ public partial class SettingsWindow : Window
         UpdateStage stage = updates?.Stage ?? UpdateStage.Idle;
         string? version = updates?.Latest?.Manifest.Version;
 
-        // Failed and AdminDenied keep the status line of Available, naming the version and the
-        // download size; the error line and buttons below tell them apart. Downloading appends
-        // Progress formatted with P0, so 0.42 reads as 42 percent.
+        // A failed check, with no version, reads as offline. Failed with a version and AdminDenied
+        // keep the status line of Available, naming the version and the download size; the error
+        // line and buttons below tell them apart. Downloading appends Progress formatted with P0,
+        // so 0.42 reads as 42 percent.
         UpdateStatus.Text = stage switch
         {
             UpdateStage.Idle => Ui.Text("UpdDev"),
             UpdateStage.Checking => Ui.Text("UpdChecking"),
             UpdateStage.UpToDate => Ui.Text("UpdLatestAt",
                 updates!.CheckedAt?.ToString("t", System.Globalization.CultureInfo.CurrentCulture) ?? ""),
+            UpdateStage.Failed when version is null => Ui.Text("UpdOffline"),
             UpdateStage.Available or UpdateStage.Failed or UpdateStage.AdminDenied =>
                 Ui.Text("UpdAvailable", version ?? "", Ui.Size(updates!.DownloadSize)),
             UpdateStage.Downloading =>

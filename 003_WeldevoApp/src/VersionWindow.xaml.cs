@@ -295,7 +295,7 @@ public partial class VersionWindow : Window
         var title = new TextBlock
         {
             Text = Ui.Text("VersionTitle"),
-            FontFamily = (FontFamily)FindResource("Display"),
+            FontFamily = (FontFamily)FindResource("UiDisplayFont"),
             FontSize = 28,
             FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(0, 0, 0, 18)
@@ -373,7 +373,7 @@ public partial class VersionWindow : Window
         var version = new TextBlock
         {
             Text = r.Version,
-            FontFamily = (FontFamily)FindResource("Display"),
+            FontFamily = (FontFamily)FindResource("UiDisplayFont"),
             FontSize = 20,
             FontWeight = FontWeights.SemiBold,
             VerticalAlignment = VerticalAlignment.Center

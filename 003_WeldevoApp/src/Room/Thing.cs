@@ -127,7 +127,7 @@ internal sealed class Thing : Canvas
                 _turn.Angle = 9 * s * Damped(t, 30, 5);
                 break;
             case Toy.Mouse:
-                // A blob of yarn squashes down and comes back out.
+                // The mouse squashes down and comes back out.
                 double squish = 0.32 * s * Math.Exp(-t * 9) * Math.Cos(t * 26);
                 _squash.ScaleY = 1 - squish;
                 _squash.ScaleX = 1 + squish * 0.6;
@@ -137,18 +137,18 @@ internal sealed class Thing : Canvas
                 _squash.ScaleY = 1 - 0.08 * s * Math.Abs(Damped(t, 20, 4));
                 break;
             case Toy.Bell:
-                // The bird tips its head over.
+                // The bell swings on its bow.
                 _turn.CenterY = -18;
                 _turn.Angle = 24 * s * Damped(t, 14, 2.6);
                 break;
             case Toy.Wand:
-                // A drift to one side and back, the way a feather does land.
+                // The wand swings to one side and back from its handle.
                 _turn.CenterX = -30;
                 _turn.CenterY = -2;
                 _turn.Angle = -16 * s * Damped(t, 18, 4);
                 break;
             case Toy.Glass:
-                // A rock only rocks a little.
+                // A glass only rocks a little.
                 _turn.Angle = 4.5 * s * Damped(t, 34, 3.4);
                 break;
         }
