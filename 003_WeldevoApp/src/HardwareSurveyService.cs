@@ -65,13 +65,17 @@ public sealed class HardwareSurveyService
                 // and HardwareSurveySent, which records a report that went out, stays as it is.
                 _log("hardware survey: the hardware is new to the survey, but there is no address to send the report to; not sent");
             }
-            catch (Exception x) when (x is IOException or UnauthorizedAccessException or ArgumentException
-                                         or System.Runtime.InteropServices.COMException or InvalidOperationException)
+            catch (Exception x) when (CannotReport(x))
             {
                 _log($"hardware survey: no report ({x.Message})");
             }
         });
     }
+
+    /// <summary>The failures that reading the hardware for a report can end in.</summary>
+    public static bool CannotReport(Exception x) =>
+        x is IOException or UnauthorizedAccessException or ArgumentException
+          or System.Runtime.InteropServices.COMException or InvalidOperationException;
 
     /// <summary>The report as it would be sent now.</summary>
     public async Task<HardwareReport> ReportAsync()

@@ -49,8 +49,7 @@ public static class SurveyUi
     {
         string json;
         try { json = (await service.ReportAsync()).Json(); }
-        catch (Exception x) when (x is System.IO.IOException or UnauthorizedAccessException or ArgumentException
-                                     or System.Runtime.InteropServices.COMException or InvalidOperationException)
+        catch (Exception x) when (HardwareSurveyService.CannotReport(x))
         {
             json = x.Message;
         }
