@@ -3,7 +3,7 @@ using System.Text;
 
 namespace Weldevo.Core.Text;
 
-public static class Normalizer
+public static partial class Normalizer
 {
     /// <summary>
     /// The comparison form. Keeps letters (CJK included) and numbers;
