@@ -56,6 +56,9 @@ public static partial class Numerals
     [GeneratedRegex(@"\b(?:(?:zero|one|two|three|four|five|six|seven|eight|nine|ten|eleven|twelve|thirteen|fourteen|fifteen|sixteen|seventeen|eighteen|nineteen|twenty|thirty|forty|fifty|sixty|seventy|eighty|ninety|hundred|thousand|million|first|third|fifth|eighth|ninth|twelfth|(?:four|six|seven|ten|eleven|thir|fif|eigh|nine)teenth|(?:twen|thir|for|fif|six|seven|eigh|nine)tieth|fourth|sixth|seventh|tenth|eleventh)(?:[\s-]+(?:and[\s-]+)?|\b))+", RegexOptions.IgnoreCase)]
     private static partial Regex EnglishRun();
 
+    [GeneratedRegex(@"[\s-]+")]
+    private static partial Regex Separators();
+
     /// <summary>
     /// Puts back vocabulary words that the output spelled in digits, when the raw text
     /// has the word and the output does not.
@@ -63,13 +66,13 @@ public static partial class Numerals
     public static string KeepWords(string raw, string output, IReadOnlyList<string> vocabulary)
     {
         // Changed yields the longest words first, so twenty one (21) is restored before one (1);
-        // the other order would turn 21 into 2one.
+        // digits are replaced only where they form a whole number, so 21 never becomes 2one.
         foreach (var word in Changed(vocabulary))
         {
             var digits = ToDigits(word);
             if (raw.Contains(word, StringComparison.OrdinalIgnoreCase) &&
                 !output.Contains(word, StringComparison.OrdinalIgnoreCase))
-                output = output.Replace(digits, word, StringComparison.OrdinalIgnoreCase);
+                output = Regex.Replace(output, $"(?<![0-9]){Regex.Escape(digits)}(?![0-9])", _ => word, RegexOptions.IgnoreCase);
         }
         return output;
     }
@@ -237,13 +240,27 @@ public static partial class Numerals
         text = Ordinal().Replace(text, "$1");
         text = CjkPercent().Replace(text, m => Cjk(m.Groups[1].Value) + "%");
         text = CjkRun().Replace(text, m => Cjk(m.Value));
-        // English returns only digits, so the separators trimmed from the end of the match are
-        // appended to keep the next word apart.
+        // English returns only digits, so the separators and any and after the last number word
+        // are appended to keep the next word apart.
         text = EnglishRun().Replace(text,
-            m => English(m.Value) + m.Value[m.Value.TrimEnd(' ', '-', '\t').Length..]);
+            m => English(m.Value) + m.Value[NumberEnd(m.Value)..]);
         // Runs last so number words already turned into digits also take %: fifty percent becomes
         // 50 percent, then 50%.
         return Percent().Replace(text, "$1%");
+    }
+
+    /// <summary>Where the last number word of an EnglishRun match ends, before trailing separators and and.</summary>
+    private static int NumberEnd(string run)
+    {
+        int end = run.Length;
+        while (end > 0 && (char.IsWhiteSpace(run[end - 1]) || run[end - 1] == '-')) end--;
+        if (end >= 4 && run.AsSpan(end - 3, 3).Equals("and", StringComparison.OrdinalIgnoreCase) &&
+            (char.IsWhiteSpace(run[end - 4]) || run[end - 4] == '-'))
+        {
+            end -= 3;
+            while (end > 0 && (char.IsWhiteSpace(run[end - 1]) || run[end - 1] == '-')) end--;
+        }
+        return end;
     }
 
     /// <summary>
@@ -437,7 +454,8 @@ public static partial class Numerals
     {
         var numbers = new List<long>();
         long total = 0, current = 0;
-        foreach (var word in run.Split([' ', '-', '\t'], StringSplitOptions.RemoveEmptyEntries))
+        bool zero = false;
+        foreach (var word in Separators().Split(run).Where(w => w.Length > 0))
         {
             if (word.Equals("and", StringComparison.OrdinalIgnoreCase))
                 continue;
@@ -447,17 +465,19 @@ public static partial class Numerals
                 // tens is zero after hundred, so one hundred five stays 105; twenty takes a
                 // following word below ten, but after eleven or twenty-one any word starts a new
                 // number.
-                if (current > 0 && tens != 0 && (tens < 20 || tens % 10 != 0 || small >= 10))
+                if (zero || current > 0 && tens != 0 && (tens < 20 || tens % 10 != 0 || small >= 10))
                 {
                     numbers.Add(total + current);
                     total = 0;
                     current = 0;
                 }
                 current += small;
+                zero = small == 0;
             }
             else if (word.Equals("hundred", StringComparison.OrdinalIgnoreCase))
             {
                 current = (current == 0 ? 1 : current) * 100;
+                zero = false;
             }
             else
             {
@@ -465,6 +485,7 @@ public static partial class Numerals
                 long scale = word.Equals("thousand", StringComparison.OrdinalIgnoreCase) ? 1000 : 1_000_000;
                 total += (current == 0 ? 1 : current) * scale;
                 current = 0;
+                zero = false;
             }
         }
         // two thousand and twenty four: thousand moves 2000 to total, and is skipped, and twenty

@@ -47,4 +47,13 @@ public class CleanupRulesTests
         Assert.Equal("你好，世界。", WesternPunctuation.Fix("你好，世界。", "Chinese"));
         Assert.Equal("Hello，world。", WesternPunctuation.Fix("Hello，world。", null));
     }
+
+    [Fact]
+    public void SpokenNumbersBecomeDigitsAndLeaveTheWordsAroundThem()
+    {
+        Assert.Equal("1 and apples", Numerals.ToDigits("one and apples"));
+        Assert.Equal("1 0 1", Numerals.ToDigits("one zero one"));
+        Assert.Equal("5\nthings", Numerals.ToDigits("five\nthings"));
+        Assert.Equal("one of 21", Numerals.KeepWords("one of 21", "1 of 21", ["one"]));
+    }
 }
