@@ -123,10 +123,12 @@ public sealed class ExtraStore(string root, Action<string>? log = null)
     {
         if (!Directory.Exists(Root)) return;
         var keep = Path.GetFileName(DirOf(extra));
-        // Matches every directory that starts with the name and a hyphen; the current one is kept
-        // by a case-insensitive name compare.
+        // Matches every directory that starts with the name and a hyphen; only names as long as the
+        // current one are versions of this artifact, and the current one is kept by a
+        // case-insensitive name compare.
         foreach (var dir in Directory.GetDirectories(Root, $"{extra.Name}-*"))
-            if (!string.Equals(Path.GetFileName(dir), keep, StringComparison.OrdinalIgnoreCase))
+            if (Path.GetFileName(dir).Length == keep.Length &&
+                !string.Equals(Path.GetFileName(dir), keep, StringComparison.OrdinalIgnoreCase))
                 DeleteDir(dir);
     }
 
