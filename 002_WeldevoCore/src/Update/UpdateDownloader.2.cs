@@ -55,7 +55,7 @@ public sealed partial class UpdateDownloader
     }
 
     /// <summary>Where the update to the given version is built.</summary>
-    public string DirOf(string version) => Path.Combine(_stagingRoot, version);
+    public string DirOf(string version) => Path.Combine(_stagingRoot, UpdateDiff.SafeRelative(version));
 
     /// <summary>
     /// Download whatever is missing or damaged, unpack everything, and check the result.
