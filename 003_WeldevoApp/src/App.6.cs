@@ -208,6 +208,7 @@ public partial class App : Application, ISettingsHost
         // so a crash reaps them however the exit path below failed.
         if (!ChildProcessGuard.Enable())
             Log("job object not available: llama-server may outlive a crash");
+        bool noSettingsFile = !File.Exists(_paths.SettingsFile);
         _settings = AppSettings.Load(_paths.SettingsFile);
         MoveSettingsFromOldName();
         if (!_settings.VocabularySeeded)
@@ -223,7 +224,7 @@ public partial class App : Application, ISettingsHost
             { Log("saving settings failed: " + ex.Message); }
         }
 
-        if (!File.Exists(_paths.SettingsFile))
+        if (noSettingsFile)
         {
             Ui.Use(null);
             // First run: a --language flag that differs from the system's language
