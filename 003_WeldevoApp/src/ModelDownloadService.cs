@@ -292,7 +292,7 @@ public sealed class ModelDownloadService
         }
 
         // A fresh walk: a user who asks again gets every source afresh, whatever order was set.
-        _tried.Clear();
+        lock (_tried) { _tried.Clear(); }
         Switched = null;
         StartFrom(source);
     }
@@ -312,7 +312,7 @@ public sealed class ModelDownloadService
 
         // Once recorded, DownloadPlan.Next is handed this source in _tried for the rest of the
         // run, until Start or SwitchSourceAsync clears the set.
-        _tried.Add(source.Id);
+        lock (_tried) { _tried.Add(source.Id); }
 
         // The user's pick (or the fastest host) becomes the model's address, so the app
         // keeps loading it from where the downloaded files actually live.
@@ -378,8 +378,12 @@ public sealed class ModelDownloadService
             {
                 // Wrong bytes move the fetch on to the next source that carries the file, named as a
                 // wrong-file switch; with none left the failure is reported.
-                DownloadSource? next = failed.HashMismatch
-                    ? DownloadPlan.NextAfterWrongFile(source, _tried, MissingSpecs, Speeds, Wrong) : null;
+                DownloadSource? next;
+                lock (_tried)
+                {
+                    next = failed.HashMismatch
+                        ? DownloadPlan.NextAfterWrongFile(source, _tried, MissingSpecs, Speeds, Wrong) : null;
+                }
                 Finish(DownloadState.Failed, failed.Message, failed.HashMismatch);
 
                 _log("download: failed - " + failed.Message + (next is null ? "" : "; switching to " + next.Id));
@@ -412,7 +416,7 @@ public sealed class ModelDownloadService
     public async Task SwitchSourceAsync(DownloadSource source)
     {
         // A source chosen by the user starts a fresh walk over all sources.
-        _tried.Clear();
+        lock (_tried) { _tried.Clear(); }
         Switched = null;
 
         if (State != DownloadState.Downloading)
@@ -486,7 +490,14 @@ public sealed class ModelDownloadService
 
                 // The plan is given the sources already tried, the files still missing, the
                 // measured speeds and the other-version pairs.
-                DownloadSource? next = DownloadPlan.Next(source, _tried, MissingSpecs, Speeds, 2e6, Wrong);
+                HashSet<string> tried;
+
+                lock (_tried)
+                {
+                    tried = _tried.ToHashSet();
+                }
+
+                DownloadSource? next = DownloadPlan.Next(source, tried, MissingSpecs, Speeds, 2e6, Wrong);
 
                 _log($"download: {source.Id} is slow; " + (next is null ? (Speeds == null ? "measuring the sources" : "no faster source to switch to") : "switching to " + next.Id));
 
@@ -535,11 +546,11 @@ public sealed class ModelDownloadService
     /// </summary>
     public async Task<int> ImportAsync(string folder)
     {
-        // Captured before Pause, because State stays Downloading until the cancelled fetch reports
+        // Captured before StopAsync, because State stays Downloading until the cancelled fetch reports
         // back.
         bool wasDownloading = State == DownloadState.Downloading;
 
-        Pause();
+        await StopAsync();
 
         Progress<DownloadProgress> progress = new(p =>
         {
