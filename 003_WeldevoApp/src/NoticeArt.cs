@@ -184,7 +184,7 @@ internal static class NoticeArt
         foreach (double x in new double[] { 26, 74 })
         {
             room.Children.Add(Paint.Oval(x, 45, 8.5, 7, light, outline, 2.6));
-            room.Children.Add(Paint.Line($"M {x - 2.4},45 L {x - 2.4},49 M {x + 2.4},45 L {x + 2.4},49", outline, 1.4));
+            room.Children.Add(Paint.Line(FormattableString.Invariant($"M {x - 2.4},45 L {x - 2.4},49 M {x + 2.4},45 L {x + 2.4},49"), outline, 1.4));
         }
 
         return room;
