@@ -377,6 +377,7 @@ public partial class OverlayWindow : Window
             _status = status;
             _working.Reset();
             _listening.Restart();
+            Stop();
             BuildListening(p);
             _tick.Start();
             Announce(Ui.Status(status));
