@@ -71,7 +71,12 @@ public partial class OverlayWindow : Window
 
         Animate(recording);
 
-        if (wasVisible) return;
+        if (wasVisible)
+        {
+            BeginAnimation(OpacityProperty, null);
+            Opacity = 1;
+            return;
+        }
 
         Opacity = Theme.AnimationsEnabled ? 0 : 1;
         Show();
