@@ -201,7 +201,7 @@ internal sealed class Blob
     public Geometry LinesInside(Func<double, double, double> within, double depth = 1.2, double step = 0.8)
     {
         var g = new StreamGeometry();
-        using var ctx = g.Open();
+        using (var ctx = g.Open())
         foreach (var loop in Trace(step))
         {
             List<Point>? run = null;
