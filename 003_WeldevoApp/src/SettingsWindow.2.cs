@@ -602,7 +602,7 @@ public partial class SettingsWindow : Window
             chip.SetResourceReference(Border.BorderBrushProperty, "ControlStrokeColorDefaultBrush");
             chip.SetResourceReference(Border.BackgroundProperty, "ControlFillColorDefaultBrush");
             VocabChips.Children.Add(chip);
-            if (focusNear != null && string.CompareOrdinal(word, focusNear) >= 0 && focusTarget == null) focusTarget = remove;
+            if (focusNear != null && string.Equals(word, focusNear, StringComparison.Ordinal) && focusTarget == null) focusTarget = remove;
         }
         if (focusNear != null)
         {
