@@ -167,8 +167,11 @@ internal static class UpdateHelper {
             if (healthy.WaitOne(TimeSpan.FromSeconds(1))) return true;
             // The first seconds of a start are a racing window: the launched process may not be in
             // the list yet.
-            if (DateTime.UtcNow > end - HealthTimeout + TimeSpan.FromSeconds(5) && Others(exe).Count == 0)
-                return healthy.WaitOne(0);
+            if (DateTime.UtcNow > end - HealthTimeout + TimeSpan.FromSeconds(5)) {
+                var others = Others(exe);
+                others.ForEach(p => p.Dispose());
+                if (others.Count == 0) return healthy.WaitOne(0);
+            }
         }
         return false;
     }
