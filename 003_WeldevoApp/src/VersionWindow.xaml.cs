@@ -263,7 +263,7 @@ public partial class VersionWindow : Window
             _signature.Write();
         }
 
-        Hint.Opacity = Ease.InOut(Part(u, 3.4, 0.5));
+        Hint.Opacity = Ease.InOut(Part(u, 3.4, IntroLength - 3.4));
         Controls.Opacity = Ease.Out(Part(u, 2.6, 0.5));
         Controls.IsHitTestVisible = Controls.Opacity >= 1;
 
