@@ -15,7 +15,7 @@ public class SileroVadModelTests
     {
         string root = Repo.Root;
         using var model = new SileroVadModel(Path.Combine(root, ".deps", "silero", "silero_vad_v5.onnx"));
-        var detector = new SpeechDetector(model, DictationConfig.Load(Path.Combine(root, "003_WeldevoApp", "config.json")).Vad);
+        var detector = new SpeechDetector(model, DictationConfig.Load(Path.Combine(root, "Weldevo.App", "config.json")).Vad);
         string speech = Path.GetTempFileName(), silence = Path.GetTempFileName();
         File.WriteAllBytes(speech, WavFile.BuildPipeline(System.Runtime.InteropServices.MemoryMarshal.AsBytes(
             Espeak.Speech("The quick brown fox jumps over the lazy dog.", 1, 1).AsSpan())));

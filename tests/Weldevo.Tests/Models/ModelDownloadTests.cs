@@ -135,7 +135,7 @@ public sealed class ModelDownloadTests : IDisposable
     public void TheShippedConfigParsesAndNamesTheSileroFile()
     {
         var root = Repo.Root;
-        var config = DictationConfig.Load(Path.Combine(root, "003_WeldevoApp", "config.json"));
+        var config = DictationConfig.Load(Path.Combine(root, "Weldevo.App", "config.json"));
 
         foreach (var key in new[] { ModelRoles.Vad, ModelRoles.Asr, ModelRoles.AsrMmproj }.Concat(CleanupModels.All))
             Assert.Equal(key, config.Model(key).Key);

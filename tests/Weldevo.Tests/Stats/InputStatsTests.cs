@@ -8,7 +8,7 @@ namespace Weldevo.Tests.Stats;
 // it, valued on a ladder of the shipped books/ladders.json, and a book reached is reported.
 public class InputStatsTests
 {
-    static readonly string Ladders = Path.Combine(Repo.Root, "003_WeldevoApp", "books", "ladders.json");
+    static readonly string Ladders = Path.Combine(Repo.Root, "Weldevo.App", "books", "ladders.json");
 
     // InputStatsKeeper.FileData and its serializer options (the test project does not reach the App).
     sealed class FileData
