@@ -108,7 +108,7 @@ public sealed class ModelDownloadTests : IDisposable
 
         Assert.Equal(CleanupModels.Standard, store.CleanupKey);
         Assert.True(store.IsReady(store.Pending!));
-        // What the App does once the pending model is in (App.3.cs SwapInPendingAsync).
+        // What the App does once the pending model is in (App.SettingsHost.cs SwapInPendingAsync).
         store.CleanupKey = store.PendingKey!;
         store.PendingKey = null;
         Assert.Equal(smallSpec, store.Cleanup);

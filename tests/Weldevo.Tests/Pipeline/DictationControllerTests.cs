@@ -68,7 +68,7 @@ public class DictationControllerTests
     }
 }
 
-/// The controller as App.2.cs builds it, over fakes or real parts handed in.
+/// The controller as App.Start.cs builds it, over fakes or real parts handed in.
 sealed class Rig : IDisposable
 {
     public const string ConfigJson = """

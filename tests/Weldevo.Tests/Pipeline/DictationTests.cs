@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Weldevo.Tests.Pipeline;
 
-// One dictation from the keys to the paste, joined as App.2.cs joins it: speech from espeak-ng
+// One dictation from the keys to the paste, joined as App.Start.cs joins it: speech from espeak-ng
 // played in place of the microphone, the real Silero VAD (.deps/silero), LlamaServerHost on the
 // llama-server stand-in (stubs/), recognition told to expect English, and a clipboard and paste
 // keys that record what they get.
