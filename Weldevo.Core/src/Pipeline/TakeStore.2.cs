@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace Weldevo.Core.Pipeline;
 
-/// <summary>The raw recordings, one directory per visit (spec §5.5), pruned by policy.</summary>
+/// <summary>The raw recordings, one directory per visit, pruned by policy.</summary>
 /// <remarks>
 /// Takes are ordered by their timestamped directory names, never by the filesystem clock.
 /// The pruning policy is a function of the <em>current</em> config: changing it takes effect on
@@ -22,7 +22,7 @@ public sealed class TakeStore
         _time = time;
         _policy = policy;
         Directory.CreateDirectory(root);
-        // Resume after a crash: the newest take directory is still the live one (§5.5).
+        // Resume after a crash: the newest take directory is still the live one.
         var newest = Directory.GetDirectories(root)
             .OrderBy(Path.GetFileName, StringComparer.Ordinal).LastOrDefault();
         _current = newest is null ? null : new Take(newest, time);
@@ -30,7 +30,7 @@ public sealed class TakeStore
 
     public string Root => _root;
 
-    /// <summary>The take the last visit began, never pruned (§5.5).</summary>
+    /// <summary>The take the last visit began, never pruned.</summary>
     public Take? Current { get { lock (_lock) return _current; } }
 
     /// <summary>Starts a new take; its name is the wall-clock time, unique enough to a second.</summary>
@@ -57,7 +57,7 @@ public sealed class TakeStore
                 StringComparer.OrdinalIgnoreCase);
             var policy = _policy();
 
-            // Oldest first; only the overflow is deletion-eligible (§5.5's volume bound).
+            // Oldest first; only the overflow is deletion-eligible.
             var all = Directory.GetDirectories(_root).OrderBy(Path.GetFileName, StringComparer.Ordinal).ToList();
             var rest = all.Count > policy.KeepTakes
                 ? all.Take(all.Count - Math.Max(0, policy.KeepTakes)).ToList()
