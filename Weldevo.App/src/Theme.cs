@@ -124,12 +124,12 @@ public static class Theme
     }
 
     /// <summary>
-    /// Fill, ink and border of the bands' Cancel capsule. In high contrast it takes the
+    /// Fill, border and ink of the bands' Cancel capsule. In high contrast it takes the
     /// themed system colours instead, like the keys and the pill.
     /// </summary>
-    public static (WpfBrush Fill, WpfBrush Ink, WpfBrush Border) CancelCap()
+    public static (WpfBrush Fill, WpfBrush Border, WpfBrush Ink) CancelCap()
     {
-        // High contrast wins over Light here too; the tuple is Fill, Ink, Border in that order.
+        // High contrast wins over Light here too; the tuple is Fill, Border, Ink in that order.
         if (HighContrast)
             return (System.Windows.SystemColors.WindowBrush,
                 System.Windows.SystemColors.WindowTextBrush,
