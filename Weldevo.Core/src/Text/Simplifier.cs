@@ -58,9 +58,9 @@ public sealed class Simplifier {
         Dictionary<string, string[]> simplified = Read(Path.Combine(dictionaryDir, "STCharacters.txt"));
 
         Dictionary<string, string> map = new(StringComparer.Ordinal);
-        string CharsToSimplified(string by) {
-            StringBuilder sb = new(by.Length);
-            foreach (Rune r in by.EnumerateRunes()) {
+        string CharsToSimplified(string text) {
+            StringBuilder sb = new(text.Length);
+            foreach (Rune r in text.EnumerateRunes()) {
                 sb.Append(ts.TryGetValue(r.ToString(), out string[]? v) ? v[0] : r.ToString());
             }
 
@@ -77,8 +77,8 @@ public sealed class Simplifier {
         }
 
         // Regional variant phrases, their characters simplified.
-        foreach (string unit in new[] { "TWVariantsRevPhrases.txt", "HKVariantsRevPhrases.txt" }) {
-            foreach (KeyValuePair<string, string[]> entry in Read(Path.Combine(dictionaryDir, unit))) {
+        foreach (string file in new[] { "TWVariantsRevPhrases.txt", "HKVariantsRevPhrases.txt" }) {
+            foreach (KeyValuePair<string, string[]> entry in Read(Path.Combine(dictionaryDir, file))) {
                 Add(entry.Key, CharsToSimplified(entry.Value[0]));
             }
         }
@@ -133,8 +133,8 @@ public sealed class Simplifier {
     /// <summary>Forms either dictionary knows to be one script and never the other.</summary>
     private (int Traditional, int Simplified) CountForms(string text) {
         int traditional = 0, simplified = 0;
-        foreach ((int start, int end, bool doIt) in ScriptConverter.Pieces(text)) {
-            if (!doIt) continue;
+        foreach ((int start, int end, bool chinese) in ScriptConverter.Pieces(text)) {
+            if (!chinese) continue;
             foreach (Rune r in text[start..end].EnumerateRunes()) {
                 if (_traditionalOnly.Contains(r.Value)) traditional++;
 
@@ -249,7 +249,7 @@ public sealed class Simplifier {
         // Words to keep unchanged, longest first.
         List<string> protect = (keep ?? []).Where(w => w.Length > 0).OrderByDescending(w => w.Length).ToList();
 
-        foreach ((int start, int end, bool doIt) in ScriptConverter.Pieces(text)) {
+        foreach ((int start, int end, bool chinese) in ScriptConverter.Pieces(text)) {
             int i = start;
             while (i < end) {
                 int step = 1;
@@ -257,13 +257,13 @@ public sealed class Simplifier {
 
                 // Keep words are tried before the dictionary, longest first, so the longer of two
                 // overlapping words wins.
-                string? protected_ = doIt
+                string? protected_ = chinese
                     ? protect.FirstOrDefault(w => w.Length <= end - i && string.CompareOrdinal(text, i, w, 0, w.Length) == 0)
                     : null;
                 if (protected_ != null) {
                     step = protected_.Length;
                     mapped = protected_; // unchanged
-                } else if (doIt) {
+                } else if (chinese) {
                     // Windows from _longest down to 1 are tried, so a phrase entry beats the entry
                     // for its first character.
                     for (int n = Math.Min(_longest, end - i); n > 0; n--) {

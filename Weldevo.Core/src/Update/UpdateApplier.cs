@@ -24,11 +24,11 @@ public static class UpdateApplier
     /// done, so that an undo following a failure knows what to take back.</remarks>
     public static void Apply(UpdatePlan plan, Action<string>? log = null)
     {
-        string storey = Path.Combine(plan.InstallDir, BackupFolder);
+        string backupRoot = Path.Combine(plan.InstallDir, BackupFolder);
         // Every earlier backup under the backup folder is cleared, whatever version it belongs to;
         // any that won't go is logged and left.
-        if (Directory.Exists(storey))
-            foreach (string directory in Directory.GetDirectories(storey))
+        if (Directory.Exists(backupRoot))
+            foreach (string directory in Directory.GetDirectories(backupRoot))
                 TryDelete(directory, log);
         // If this version's own directory survived, it stops before any file is touched, since
         // that old journal and those files would mix with this run's.
