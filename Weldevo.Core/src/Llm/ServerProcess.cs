@@ -50,7 +50,7 @@ public static class AsrRequest
 
         return new JsonObject
         {
-            ["messages"] = (JsonNode?)messages,
+            ["messages"] = messages,
             ["temperature"] = 0,
             ["max_tokens"] = MaxTokens(durationSeconds),
         };
@@ -123,7 +123,7 @@ public static class RewriteRequest
 
         return new JsonObject
         {
-            ["messages"] = (JsonNode?)messages,
+            ["messages"] = messages,
             ["temperature"] = 0,
             ["max_tokens"] = MaxTokens(raw),
         };

@@ -34,7 +34,7 @@ public sealed record HardwareAssessment(HardwareTier Tier, GpuInfo? Gpu, GpuBack
         // Rows match top to bottom, so each tier's named keys must stay above its wildcard, and
         // Slow, like any tier without rows of its own, lands on the last three. Good with "llm"
         // gives (1, 2, 15, 25), and Slow with "llm_small" gives (2, 4, 30, 60).
-        var (h, c, m, t) = (Tier, cleanupKey) switch
+        return (Tier, cleanupKey) switch
         {
             (HardwareTier.Recommended, "llm_lite") => (1, 2, 3, 5),
             (HardwareTier.Recommended, _) => (1, 2, 4, 7),
@@ -48,7 +48,6 @@ public sealed record HardwareAssessment(HardwareTier Tier, GpuInfo? Gpu, GpuBack
             (_, "llm_small") => (2, 4, 30, 60),
             _ => (2, 4, 10, 20),
         };
-        return (h, c, m, t);
     }
 
     /// <summary>
@@ -86,7 +85,7 @@ public static class HardwareAdvisor
     public static HardwareAssessment Assess(IReadOnlyList<GpuInfo> gpus, long ramBytes)
     {
         // This is only recorded on the assessment and never lowers the tier.
-        var lowMemory = ramBytes < 16L * 1024 * 1024 * 1024;
+        var lowMemory = ramBytes < 16 * GiB;
 
         // Sorting a bool in descending order puts true first, so any discrete GpuVendor.Nvidia
         // card outranks every other vendor whatever its memory. A 4 GiB one beats a 12 GiB card

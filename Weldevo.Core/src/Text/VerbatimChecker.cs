@@ -125,7 +125,6 @@ public sealed partial class VerbatimChecker
     {
         (string rawN, string outN) = Normalized(raw, output);
         (rawN, outN) = VocabMarks(rawN, outN);
-        string rawT = rawN;
         if (outN.Length == 0)
         {
             return new VerbatimRejection(VerbatimRejectionKind.Empty);
@@ -153,7 +152,7 @@ public sealed partial class VerbatimChecker
             string fragment = StripFillers(rawN[start..end]);
             if (fragment.Length > 0 && !IsRepeat(fragment, rawN[..start], rawN[end..]))
             {
-                return new VerbatimRejection(VerbatimRejectionKind.DeletedContent, Py.Prefix(rawT[start..end], 30));
+                return new VerbatimRejection(VerbatimRejectionKind.DeletedContent, Py.Prefix(rawN[start..end], 30));
             }
         }
         return null;

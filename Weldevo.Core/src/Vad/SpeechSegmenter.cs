@@ -49,8 +49,7 @@ public static class SpeechSegmenter
             {
                 silSc ??= curSc;
                 var silDur = curSc - silSc.Value;
-                var minSilSc = minSi;
-                if (silDur < minSilSc) continue;
+                if (silDur < minSi) continue;
                 cur!.End = silSc.Value;
                 if (cur.End - cur.Start > minS)
                     speeches.Add(cur);
@@ -104,7 +103,7 @@ public static class SpeechSegmenter
         if (expBits == 0) expBits = 1;
         else mant |= 1UL << 52;
         int exp = expBits - 1075;
-        var num = new BigInteger(mant) * MinSilenceMs;
+        var num = new BigInteger(mant) * 100;
         BigInteger den = BigInteger.One;
         if (exp >= 0) num <<= exp;
         else den <<= -exp;
