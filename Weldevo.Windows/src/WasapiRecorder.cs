@@ -121,8 +121,8 @@ public sealed class WasapiRecorder(Func<string?> deviceId) : IRecorder
             // ToSampleProvider turns whatever the device delivers into floats; the resampler is
             // skipped when the device already runs at 16 kHz.
             ISampleProvider chain = new MonoMixer(_buffer.ToSampleProvider());
-            if (chain.WaveFormat.SampleRate != 16000)
-                chain = new WdlResamplingSampleProvider(chain, 16000);
+            if (chain.WaveFormat.SampleRate != WavFile.PipelineSampleRate)
+                chain = new WdlResamplingSampleProvider(chain, WavFile.PipelineSampleRate);
             _chain = chain;
             try { _writer = new WavWriter(wavPath); }
             catch { _capture.Dispose(); throw; }

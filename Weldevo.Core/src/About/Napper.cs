@@ -79,7 +79,7 @@ public sealed class Napper
 
     public bool Awake { get; private set; }
 
-    public bool CoveringEars => !Awake && Grumpiness >= 2;
+    public bool CoveringEars => !Awake && Grumpiness >= CoversEarsAt;
 
     public double WakeAt => Grumpiness > 0 ? GrumpyWake : FirstWake;
 

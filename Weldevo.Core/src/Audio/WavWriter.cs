@@ -25,7 +25,7 @@ public sealed class WavWriter : IDisposable
     {
         _stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read);
         Span<byte> header = stackalloc byte[44];
-        WavFile.WriteHeader(header, 1, 16000, 16, 0);
+        WavFile.WriteHeader(header, 1, WavFile.PipelineSampleRate, 16, 0);
         _stream.Write(header);
     }
 
@@ -54,7 +54,7 @@ public sealed class WavWriter : IDisposable
 
         Span<byte> header = stackalloc byte[44];
         // Records the unpadded length, matching what WavFile.Build writes.
-        WavFile.WriteHeader(header, 1, 16000, 16, _dataLength);
+        WavFile.WriteHeader(header, 1, WavFile.PipelineSampleRate, 16, _dataLength);
         _stream.Position = 0;
         _stream.Write(header);
         _stream.Dispose();

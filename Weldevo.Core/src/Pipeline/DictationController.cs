@@ -1051,7 +1051,7 @@ public sealed class DictationController
                 else
                 {
                     own ??= await _s.Servers.StartAsync(
-                        new ServerRequest(ServerRole.Asr, 8192, false), take.FilePath("asr-server.log"), ct).ConfigureAwait(false);
+                        new ServerRequest(ServerRole.Asr, AsrRequest.ContextSize, false), take.FilePath("asr-server.log"), ct).ConfigureAwait(false);
                     server = own;
                 }
                 parts.Add(await recognizer.RecognizeAsync(server, wav, group, ct, "").ConfigureAwait(false));

@@ -126,7 +126,7 @@ public sealed class FirstRunPrep
             var sample = new byte[16000 * 2 * 2]; // 2 s
             return
             (
-                new ServerRequest(ServerRole.Asr, 8192, false),
+                new ServerRequest(ServerRole.Asr, AsrRequest.ContextSize, false),
                 AsrRequest.Build(context: null, Audio.WavFile.BuildPipeline(sample), 2.0),
                 AsrRequest.Timeout(2.0)
             );

@@ -46,7 +46,7 @@ public sealed partial class LiveRecognition : IAsyncDisposable
     {
         _heard = heard;
         _cpuIfNoRoom = cpuIfNoRoom;
-        _request = new(ServerRole.Asr, 8192, onCpu);
+        _request = new(ServerRole.Asr, AsrRequest.ContextSize, onCpu);
         _take = take;
         _audio = audio;
         _vad = vad;

@@ -33,7 +33,7 @@ public sealed class UpdateChecker
     private readonly TimeProvider? _time;
 
     public UpdateChecker(HttpClient http, IReadOnlyList<UpdateSource> sources, Action<string>? log = null,
-                         string publicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE9qWPVcjftHQsegzqse+22JK3A92leUJhtgC+o+cFCHlkn+DTFEfDUDvFKlIQ8LclwKiI8NewW9uecRYlhzH/kw==",
+                         string publicKey = ManifestSignature.PublicKey,
                          TimeProvider? time = null)
     {
         _http = http;
