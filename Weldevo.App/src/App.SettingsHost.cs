@@ -97,7 +97,7 @@ public partial class App
     async Task ISettingsHost.CleanupModelChangedAsync(string key)
     {
         var m = _models!;
-        var given = m.Pending;          // 之前挂起的那个，null 就是没有
+        var previousPending = m.Pending;          // 之前挂起的那个，null 就是没有
         var spec = m.AllSpecs.First(s => s.Key == key);
         // 要的那个还没下好、在用的能用：先挂起，下好了再换上
         if (key != m.CleanupKey && !m.IsReady(spec) && m.IsReady(m.Cleanup))
@@ -118,18 +118,18 @@ public partial class App
             Log($"cleanup model: {key} (chosen in the settings)");
             // The cleanup server is released only when the model actually changes.
             if (switchingEngine && _resident is { } r) await Task.Run(() => r.ReleaseAsync(ServerRole.Llm));
-            // Picking the model that was already pending doesn't restart its download (given.Key
+            // Picking the model that was already pending doesn't restart its download (previousPending.Key
             // equals key).
-            await _downloads!.CleanupChangedAsync(announce: given?.Key != key);
+            await _downloads!.CleanupChangedAsync(announce: previousPending?.Key != key);
             _prep?.Kick();
         }
         // 原先挂起的那个没用上：删掉它的半截下载
-        if (given is not null && given.Key != m.PendingKey && given.Key != m.CleanupKey)
+        if (previousPending is not null && previousPending.Key != m.PendingKey && previousPending.Key != m.CleanupKey)
         {
             // Example: R was pending and the user picks S, which is ready. R is neither pending
             // nor in use now, so its partial download is deleted.
-            try { m.DeletePart(given); Log($"gave up the download of {given.File}; its part is deleted"); }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log($"deleting the part of {given.File}: {e.Message}"); }
+            try { m.DeletePart(previousPending); Log($"gave up the download of {previousPending.File}; its part is deleted"); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Log($"deleting the part of {previousPending.File}: {e.Message}"); }
         }
     }
 

@@ -80,7 +80,7 @@ public partial class App
         var hw = AssessHardware();
         var tier = hw.Tier;
         // AsrOnCpu true forces AsrOnCpu, false forces BothOnGpu, and unset leaves the choice to
-        // serverKind.
+        // startPlan.
         var forced = _settings.AsrOnCpu is { } cpu ? cpu ? StartPlan.AsrOnCpu : StartPlan.BothOnGpu : (StartPlan?)null;
         Log("models at the start key: " + (forced is { } f ? $"{f} (settings.json)"
             : tier >= HardwareTier.Usable ? "by the video memory free at each start key"
@@ -107,7 +107,7 @@ public partial class App
         // The idle test reads the controller phase; before the controller exists it returns false.
         _prep = new(servers, _models, config, name => Path.Combine(_paths.DataDir, name), Log,
             () => _controller?.Phase == DictationPhase.Idle);
-        var fileSizes = new FileCachePrewarmer(() => new[] { _models.PathOf(ModelRoles.Asr), _models.PathOf(ModelRoles.AsrMmproj), _models.CleanupPath });
+        var prewarmer = new FileCachePrewarmer(() => new[] { _models.PathOf(ModelRoles.Asr), _models.PathOf(ModelRoles.AsrMmproj), _models.CleanupPath });
         var takes = new TakeStore(_paths.TakesDir, TimeProvider.System, () => new RetentionPolicy(_settings.KeepTakes, _settings.KeepAudio));
         _clipboard = new();
         _overlay = new OverlayWindow(Bindings, () => _controller?.ListeningAudio)
@@ -136,7 +136,7 @@ public partial class App
         _sink = sink;
         // 识别引擎的起动计划：设置里指定了就听它；高档显卡全放在 GPU 上；
         // 其余的常驻指定了就按档次定，自动就看这一刻的空余显存
-        Func<StartPlan> serverKind = () =>
+        Func<StartPlan> startPlan = () =>
         {
             if (forced is { } plan) return plan;
             // Above Usable (HardwareTier is declared best first), recognition stays resident. At
@@ -149,9 +149,9 @@ public partial class App
             catch (Exception e) when (e is not OutOfMemoryException) { Log("free video memory: " + e.Message); }
             var asrMiB = (FileSize(_models.PathOf(ModelRoles.Asr)) + FileSize(_models.PathOf(ModelRoles.AsrMmproj))) / 1048576;
             var cleanupMiB = FileSize(_models.CleanupPath) / 1048576;
-            var plan2 = StartPlanner.Choose(freeMiB, asrMiB, cleanupMiB);
-            Log($"start key: {freeMiB?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "?"} MiB video memory free → {plan2}");
-            return plan2;
+            var chosen = StartPlanner.Choose(freeMiB, asrMiB, cleanupMiB);
+            Log($"start key: {freeMiB?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "?"} MiB video memory free → {chosen}");
+            return chosen;
         };
         // The controller reads vocabulary, numerals, recognition language and UI language through
         // lambdas on each use, and reaches the engines through _prep.Yielding(_resident).
@@ -159,7 +159,7 @@ public partial class App
             new(recorder,
                 new SpeechDetector(_vad, config.Vad),
                 _prep.Yielding(_resident),
-                clipboard, paste, sink, _models, fileSizes, takes, TimeProvider.System, serverKind, livePreview),
+                clipboard, paste, sink, _models, prewarmer, takes, TimeProvider.System, startPlan, livePreview),
             ChineseConverter, () => _settings.ArabicNumerals, LoadSimplifier(),
             () => _settings.RecognitionLanguage,
             () => Ui.Current is Ui.Lang.ZhHans or Ui.Lang.ZhHant or Ui.Lang.Ja);

@@ -85,10 +85,10 @@ internal static class IconArt
         using (var brush = new SolidBrush(listening ? ink.Active : ink.Ink))
         using (var pen = Stroke(brush))
         {
-            var state0 = g.Save();
+            var saved = g.Save();
             g.TranslateTransform(0, MicDrop);
             Microphone(g, listening ? brush : null, pen, listening && frame.HasValue ? Twitch(frame.Value) : 0);
-            g.Restore(state0);
+            g.Restore(saved);
         }
 
         // The star: listening runs it through two cycles per loop; otherwise it stays still.
@@ -128,8 +128,8 @@ internal static class IconArt
         if (size >= 48) using (var innerEar = new SolidBrush(Color.FromArgb(90, Color.White)))
             InnerEars(g, innerEar);
         if (size >= 40) using (var lensGleam = new SolidBrush(Color.FromArgb(97, Color.White)))
-        using (var lightningRect = Capsule(9.4f, 6.8f, 1.7f, 8.6f))
-            g.FillPath(lensGleam, lightningRect);
+        using (var gleamShape = Capsule(9.4f, 6.8f, 1.7f, 8.6f))
+            g.FillPath(lensGleam, gleamShape);
 
         g.Restore(state);
         // The star's thin outline.

@@ -134,30 +134,30 @@ public sealed class InputStatsKeeper
         // The callback values any date range in words, whatever the chosen ladder's unit. The
         // dirty flag means the schedule changed recap state, which is saved even when no recap is
         // due.
-        Recap? year = RecapSchedule.Due(Data.Recaps, now, Data.Log.FirstDay(), (from, to) =>
+        Recap? recap = RecapSchedule.Due(Data.Recaps, now, Data.Log.FirstDay(), (from, to) =>
             Equivalence.Value(Data.Log.Total(from, to).Tally, TallyUnit.Word, catalog), out bool dirty);
         if (dirty) Save();
-        if (year is not null)
+        if (recap is not null)
         {
             // The recap's own figures cover only its From to To range and use the chosen ladder's
             // unit.
-            StatsDay day = Data.Log.Total(year.From, year.To);
-            string coins = Count(Equivalence.Value(day.Tally, ladder.Unit, catalog), ladder.Unit);
+            StatsDay day = Data.Log.Total(recap.From, recap.To);
+            string amount = Count(Equivalence.Value(day.Tally, ladder.Unit, catalog), ladder.Unit);
             string saved = Duration(TimeSaved.Seconds(day.Tally, day.Seconds, catalog));
             // Every kind other than YearEnd is worded as an anniversary.
-            return year.Kind is not RecapKind.YearEnd
-                ? Ui.Text("RecapAnniversary", year.Number.ToString(System.Globalization.CultureInfo.InvariantCulture), coins, saved)
-                : Ui.Text("RecapYear", year.Number.ToString(System.Globalization.CultureInfo.InvariantCulture), coins, saved);
+            return recap.Kind is not RecapKind.YearEnd
+                ? Ui.Text("RecapAnniversary", recap.Number.ToString(System.Globalization.CultureInfo.InvariantCulture), amount, saved)
+                : Ui.Text("RecapYear", recap.Number.ToString(System.Globalization.CultureInfo.InvariantCulture), amount, saved);
         }
 
         double value = Value(ladder);
         // Both trackers may change Data.Milestones, so either flag causes one save. A fresh
         // milestone takes precedence over a round number, though both trackers have already run.
         Milestone? fresh = MilestoneTracker.Update(Data.Milestones, ladder, value, out bool stateChanged);
-        double? coin = MilestoneTracker.Round(Data.Milestones, ladder, value, out bool shownChanged);
+        double? mark = MilestoneTracker.Round(Data.Milestones, ladder, value, out bool shownChanged);
         if (stateChanged | shownChanged) Save();
         if (fresh is null)
-            return coin is { } round ? Ui.Text("MilestoneRound", Count(round, ladder.Unit)) : null;
+            return mark is { } round ? Ui.Text("MilestoneRound", Count(round, ladder.Unit)) : null;
 
         string title = Title(fresh.Book, ladder);
         // A switched milestone also names the ladder by its localized label.

@@ -16,9 +16,9 @@ public static class SurveyUi
     /// hidden until the caller shows it (finish pressed with neither picked). Picking either hides it.
     /// </summary>
     /// <param name="answer">The choice to show checked; null checks neither.</param>
-    /// <param name="part">The window the preview belongs to.</param>
+    /// <param name="owner">The window the preview belongs to.</param>
     public static (FrameworkElement panel, RadioButton on, RadioButton off, TextBlock note) Choice(
-        bool? answer, Func<Window> part, HardwareSurveyService service)
+        bool? answer, Func<Window> owner, HardwareSurveyService service)
     {
         var title = new TextBlock { Text = Ui.Text("SurveyTitle") };
         title.SetResourceReference(FrameworkElement.StyleProperty, "CardTitle");
@@ -26,7 +26,7 @@ public static class SurveyUi
         desc.SetResourceReference(FrameworkElement.StyleProperty, "CardDesc");
         desc.Inlines.Add(new Run(Ui.Text("SurveyDesc") + " "));
         var link = new Hyperlink(new Run(Ui.Text("SurveyPreview")));
-        link.Click += (_, _) => ShowPreview(part(), service);
+        link.Click += (_, _) => ShowPreview(owner(), service);
         desc.Inlines.Add(link);
         // Two radio buttons under one parent form one group of their own.
         var on = new RadioButton { Content = Ui.Text("SurveyYes"), IsChecked = answer == true, Margin = new Thickness(0, 8, 0, 0) };
@@ -45,7 +45,7 @@ public static class SurveyUi
     }
 
     /// <summary>Shows the report this machine gives now, as the JSON that would be sent.</summary>
-    public static async void ShowPreview(Window part, HardwareSurveyService service)
+    public static async void ShowPreview(Window owner, HardwareSurveyService service)
     {
         string json;
         try { json = (await service.ReportAsync()).Json(); }
@@ -72,7 +72,7 @@ public static class SurveyUi
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ShowInTaskbar = false,
         };
-        if (part.IsLoaded) window.Owner = part;
+        if (owner.IsLoaded) window.Owner = owner;
         window.ShowDialog();
     }
 }

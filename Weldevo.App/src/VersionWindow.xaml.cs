@@ -177,7 +177,7 @@ public partial class VersionWindow : Window
     /// in the title, while the house, the titles and the timeline fade in.
     private void IntroAt(double u)
     {
-        static double Part(double dx, double from, double length) => Math.Clamp((dx - from) / length, 0, 1);
+        static double Part(double t, double from, double length) => Math.Clamp((t - from) / length, 0, 1);
 
         var w = LeftPanel.ActualWidth;
         var h = LeftPanel.ActualHeight;
@@ -422,13 +422,13 @@ public partial class VersionWindow : Window
         body.Children.Add(date);
 
         var chipWidth = Ui.Current == Ui.Lang.En ? 70 : Ui.Current == Ui.Lang.Ja ? 56 : 42;
-        foreach (var line2 in r.Changes)
+        foreach (var entry in r.Changes)
         {
             var change = new Grid { Margin = new Thickness(0, 4, 0, 4) };
             change.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(chipWidth + 12) });
             change.ColumnDefinitions.Add(new ColumnDefinition());
 
-            var (key, fill, ink) = line2.Kind switch
+            var (key, fill, ink) = entry.Kind switch
             {
                 ChangeKind.New => ("KindNew", "SystemFillColorSuccessBackgroundBrush", "SystemFillColorSuccessBrush"),
                 ChangeKind.Improved => ("KindImproved", "SystemFillColorAttentionBackgroundBrush", "AccentTextFillColorPrimaryBrush"),
@@ -450,7 +450,7 @@ public partial class VersionWindow : Window
             chip.Child = tag;
             change.Children.Add(chip);
 
-            var text = new TextBlock { Text = line2.Text, TextWrapping = TextWrapping.Wrap, LineHeight = 22 };
+            var text = new TextBlock { Text = entry.Text, TextWrapping = TextWrapping.Wrap, LineHeight = 22 };
             text.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorPrimaryBrush");
             Grid.SetColumn(text, 1);
             change.Children.Add(text);

@@ -528,7 +528,7 @@ public partial class WelcomeWindow : Window
             case 5:
                 ShowMixed();
                 break;
-            case 7:
+            case TryPage:
                 ShowTry();
                 break;
             case 8:
@@ -684,9 +684,9 @@ public partial class WelcomeWindow : Window
             ? gpu.DedicatedBytes > 0 ? $"{gpu.Name} · {gpu.DedicatedBytes / 1073741824.0:0.#} GB" : gpu.Name
             : Ui.Text("W2NoGpu");
         var model = _host.Models.Cleanup;
-        // SecondsFor gives two low-high ranges for the chosen cleanup model, and mh formats both.
+        // SecondsFor gives two low-high ranges for the chosen cleanup model, and SecondsRange formats both.
         var (lowSec, highSec, lowSec2, highSec2) = hw.SecondsFor(model.Key);
-        SecondsText.Text = Ui.Text(model.VerbatimOnly ? "W2SecondsLite" : "W2Seconds", mh(lowSec, highSec), mh(lowSec2, highSec2));
+        SecondsText.Text = Ui.Text(model.VerbatimOnly ? "W2SecondsLite" : "W2Seconds", SecondsRange(lowSec, highSec), SecondsRange(lowSec2, highSec2));
         var tips = new List<string>();
         // What this machine got and what it costs — so the pick reads as a choice, not a dead end.
         if (model.Key != hw.CleanupKey)
@@ -1061,7 +1061,7 @@ public partial class WelcomeWindow : Window
             UIElementAutomationPeer.CreatePeerForElement(DlTitle)?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
         }
         DlTitle.ToolTip = DlTitle.Text;
-        if (_page is 2 or 7 or 8)
+        if (_page is 2 or TryPage or 8)
         {
             // The source, try-it and finish pages read the download state. Progress comes about
             // ten times a second, and the try-it and finish pages rebuild their buttons, so they
@@ -1278,7 +1278,7 @@ public partial class WelcomeWindow : Window
 
     /// <summary>
     /// Rounds both ends to whole numbers and puts word joiners around the dash so the range does
-    /// not wrap: mh(2.4, 5.6) gives 2–6.
+    /// not wrap: SecondsRange(2.4, 5.6) gives 2–6.
     /// </summary>
-    internal static string mh(double low, double high) => $"{low:0}\u2060–\u2060{high:0}";
+    internal static string SecondsRange(double low, double high) => $"{low:0}\u2060–\u2060{high:0}";
 }

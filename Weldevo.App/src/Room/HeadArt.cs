@@ -189,10 +189,10 @@ internal sealed class HeadArt : Canvas
         art.Children.Add(clip);
         art.Children.Add(Paint.Shape(FaceShape, null, dark, Outline));
 
-        var blush = Paint.Solid(coat.Key == "midnight"
+        var whiskers = Paint.Solid(coat.Key == "midnight"
             ? Paint.WithAlpha(coat.Light, 0.6) : Paint.WithAlpha(coat.Outline, 0.6));
         foreach (var d in new[] { "M -31,7 Q -37,6 -42,7", "M 31,7 Q 37,6 42,7" })
-            art.Children.Add(Paint.Line(d, blush, 1.1));
+            art.Children.Add(Paint.Line(d, whiskers, 1.1));
         return art;
     }
 
