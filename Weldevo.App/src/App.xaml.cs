@@ -391,7 +391,7 @@ public partial class App : Application, ISettingsHost
     {
         // Each true result is counted and saved. Example: with 4 tips shown, the next call returns
         // true and the one after returns false.
-        if (_settings.RedoUsed || _settings.RedoTipsShown >= 5) return false;
+        if (_settings.RedoUsed || _settings.RedoTipsShown >= AppSettings.RedoTips) return false;
         _settings.RedoTipsShown++;
         ((ISettingsHost)this).Save();
         return true;
@@ -618,9 +618,9 @@ public partial class App : Application, ISettingsHost
     {
         // StartPage covers a window created by OpenSettings, and ShowPage covers one that was
         // already open.
-        SettingsWindow.StartPage = 7;
+        SettingsWindow.StartPage = SettingsWindow.AboutPage;
         OpenSettings();
-        _settingsWindow?.ShowPage(7);
+        _settingsWindow?.ShowPage(SettingsWindow.AboutPage);
     }
 
     // 在用的整理模型有社区版、自己不是社区版、也没有挂起换模型时，给出那份社区版
@@ -670,9 +670,9 @@ public partial class App : Application, ISettingsHost
 
     private void OpenModelSettings()
     {
-        SettingsWindow.StartPage = 4;
+        SettingsWindow.StartPage = SettingsWindow.ModelsPage;
         OpenSettings();
-        _settingsWindow?.ShowPage(4);
+        _settingsWindow?.ShowPage(SettingsWindow.ModelsPage);
     }
 
     // 版本变了记下来；装好过的用户热键注册完后说一声升级了

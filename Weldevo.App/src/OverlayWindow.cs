@@ -463,7 +463,7 @@ public partial class OverlayWindow : Window
                 new System.Windows.Controls.Image
                 {
                     // The art stops at 15, so higher levels reuse the top one.
-                    Source = StatsCatArt.Render(Math.Min(catLevel, 15), 132),
+                    Source = StatsCatArt.Render(Math.Min(catLevel, StatsCatArt.Levels), 132),
                     Width = 44,
                     Height = 44,
                     VerticalAlignment = VerticalAlignment.Center,

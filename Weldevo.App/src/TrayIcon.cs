@@ -37,7 +37,7 @@ public sealed class TrayIcon : IDisposable
     /// since ShowFrame starts and stops it.
     /// </summary>
     private readonly System.Windows.Threading.DispatcherTimer _timer = new()
-    { Interval = TimeSpan.FromSeconds(1.0 / 15) };
+    { Interval = TimeSpan.FromSeconds(1.0 / IconArt.Fps) };
 
     /// <summary>
     /// One item per redo mode, keyed by mode so Refresh can relabel each row and the constructor
@@ -223,15 +223,15 @@ public sealed class TrayIcon : IDisposable
     /// keeps its last 63 characters and drops the status. With no extra line, the status is cut at
     /// 63.
     /// </summary>
-    public static string FitTip(string state, string? extra)
+    public static string FitTip(string status, string? extra)
     {
         const int max = 63;
         if (string.IsNullOrEmpty(extra))
-            return state.Length <= max ? state : state[..max];
+            return status.Length <= max ? status : status[..max];
         var tail = " · " + extra;
         return tail.Length >= max
             ? tail[^max..]
-            : (state + tail).Length <= max ? state + tail : state[..(max - tail.Length)] + tail;
+            : (status + tail).Length <= max ? status + tail : status[..(max - tail.Length)] + tail;
     }
 
     /// <summary>
@@ -336,10 +336,10 @@ public sealed class TrayIcon : IDisposable
             : Theme.TaskbarUsesLightTheme ? TrayInk.LightTaskbar : TrayInk.DarkTaskbar;
         // The animation setting goes to IconArt.FrameCount. A state given one frame is drawn with
         // a null frame index; several frames get indexes 0 to count-1.
-        var frames = Theme.AnimationsEnabled;
+        var animate = Theme.AnimationsEnabled;
         foreach (var state in Enum.GetValues<TrayState>())
         {
-            var count = IconArt.FrameCount(state, frames);
+            var count = IconArt.FrameCount(state, animate);
             var icons = new System.Drawing.Icon[count];
             for (var f = 0; f < count; f++)
             {

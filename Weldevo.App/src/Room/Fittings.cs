@@ -175,7 +175,7 @@ internal sealed class House : Canvas
         Children.Add(Stage);
         // Seat cushion on the floor with two pegs, depth-sorted by its y.
         var cushion = new Canvas();
-        cushion.Children.Add(Paint.Oval(0, 3, 68, MoonRadius, Paint.Solid(0x3E3290)));
+        cushion.Children.Add(Paint.Oval(0, 3, 68, 15, Paint.Solid(0x3E3290)));
         cushion.Children.Add(Paint.Oval(0, -1, 66, 14, Paint.Vertical(
             (0, Paint.Rgb(0x7464DA)), (1, Paint.Rgb(0x5747B8)))));
         cushion.Children.Add(Paint.Oval(0, -5, 58, 9.5, Paint.Vertical(

@@ -92,7 +92,7 @@ internal sealed class RoomScene : Grid
                 _fallbackStars.Children.Add(dot);
             }
             _house.BirdLayer.Children.Add(Paint.Oval(House.MoonAt.X, House.MoonAt.Y, 40, 40, Paint.Glow(Paint.Rgb(0x8C88CC), 0.35)));
-            _house.BirdLayer.Children.Add(Paint.Oval(House.MoonAt.X, House.MoonAt.Y, 15, 15, Paint.Solid(0xFFF3D6)));
+            _house.BirdLayer.Children.Add(Paint.Oval(House.MoonAt.X, House.MoonAt.Y, House.MoonRadius, House.MoonRadius, Paint.Solid(0xFFF3D6)));
         }
 
         Children.Add(_sky);
@@ -289,7 +289,7 @@ internal sealed class RoomScene : Grid
         if (_skyFx is not null)
         {
             var moon = _house.TranslatePoint(House.MoonAt, this);
-            var radius = (_house.TranslatePoint(new Point(15, 0), this).X - _house.TranslatePoint(new Point(0, 0), this).X) * _houseShown;
+            var radius = (_house.TranslatePoint(new Point(House.MoonRadius, 0), this).X - _house.TranslatePoint(new Point(0, 0), this).X) * _houseShown;
             if (moon != _moon || radius != _moonRadius)
             {
                 _moon = moon;
