@@ -29,7 +29,7 @@ public sealed record HardwareAssessment(HardwareTier Tier, GpuInfo? Gpu, GpuBack
     public string CleanupKey => HardwareAdvisor.CleanupFor(Tier);
 
     /// <summary>What a chunk of this cleanup model costs on this machine, in seconds a file.</summary>
-    public (double Hallucinates, double Cleaned, double Missing, double Timeout) SecondsFor(string cleanupKey)
+    public (double P25, double P50, double P75, double P95) SecondsFor(string cleanupKey)
     {
         // Rows match top to bottom, so each tier's named keys must stay above its wildcard, and
         // Slow, like any tier without rows of its own, lands on the last three. Good with "llm"
@@ -53,7 +53,7 @@ public sealed record HardwareAssessment(HardwareTier Tier, GpuInfo? Gpu, GpuBack
     /// <summary>
     /// What the cleanup model this tier offers costs on this machine.
     /// </summary>
-    public (double Hallucinates, double Cleaned, double Missing, double Timeout) Seconds => SecondsFor(CleanupKey);
+    public (double P25, double P50, double P75, double P95) Seconds => SecondsFor(CleanupKey);
 }
 
 /// <summary>
