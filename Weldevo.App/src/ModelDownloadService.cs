@@ -127,6 +127,9 @@ public sealed class ModelDownloadService
     /// </summary>
     private IReadOnlySet<string> Wrong { get { lock (_wrong) { return _wrong.ToHashSet(); } } }
 
+    /// <summary>The sources tried, as a snapshot for the same reason: the fetch and the watcher read it on workers.</summary>
+    private IReadOnlySet<string> Tried { get { lock (_tried) { return _tried.ToHashSet(); } } }
+
     public long TotalBytes => Specs.Sum(s => s.Size);
 
     /// <summary>
@@ -378,12 +381,8 @@ public sealed class ModelDownloadService
             {
                 // Wrong bytes move the fetch on to the next source that carries the file, named as a
                 // wrong-file switch; with none left the failure is reported.
-                DownloadSource? next;
-                lock (_tried)
-                {
-                    next = failed.HashMismatch
-                        ? DownloadPlan.NextAfterWrongFile(source, _tried, MissingSpecs, Speeds, Wrong) : null;
-                }
+                DownloadSource? next = failed.HashMismatch
+                    ? DownloadPlan.NextAfterWrongFile(source, Tried, MissingSpecs, Speeds, Wrong) : null;
                 Finish(DownloadState.Failed, failed.Message, failed.HashMismatch);
 
                 _log("download: failed - " + failed.Message + (next is null ? "" : "; switching to " + next.Id));
@@ -490,14 +489,7 @@ public sealed class ModelDownloadService
 
                 // The plan is given the sources already tried, the files still missing, the
                 // measured speeds and the other-version pairs.
-                HashSet<string> tried;
-
-                lock (_tried)
-                {
-                    tried = _tried.ToHashSet();
-                }
-
-                DownloadSource? next = DownloadPlan.Next(source, tried, MissingSpecs, Speeds, 2e6, Wrong);
+                DownloadSource? next = DownloadPlan.Next(source, Tried, MissingSpecs, Speeds, 2e6, Wrong);
 
                 _log($"download: {source.Id} is slow; " + (next is null ? (Speeds == null ? "measuring the sources" : "no faster source to switch to") : "switching to " + next.Id));
 
