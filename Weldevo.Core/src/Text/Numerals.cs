@@ -59,6 +59,10 @@ public static partial class Numerals
     [GeneratedRegex(@"[\s-]+")]
     private static partial Regex Separators();
 
+    /// <summary>What EnglishRun keeps after its last number word: separators, with any and.</summary>
+    [GeneratedRegex(@"[\s-]+(?:and[\s-]+)?\z", RegexOptions.IgnoreCase)]
+    private static partial Regex RunTail();
+
     /// <summary>
     /// Puts back vocabulary words that the output spelled in digits, when the raw text
     /// has the word and the output does not.
@@ -243,24 +247,10 @@ public static partial class Numerals
         // English returns only digits, so the separators and any and after the last number word
         // are appended to keep the next word apart.
         text = EnglishRun().Replace(text,
-            m => English(m.Value) + m.Value[NumberEnd(m.Value)..]);
+            m => English(m.Value) + RunTail().Match(m.Value).Value);
         // Runs last so number words already turned into digits also take %: fifty percent becomes
         // 50 percent, then 50%.
         return Percent().Replace(text, "$1%");
-    }
-
-    /// <summary>Where the last number word of an EnglishRun match ends, before trailing separators and and.</summary>
-    private static int NumberEnd(string run)
-    {
-        int end = run.Length;
-        while (end > 0 && (char.IsWhiteSpace(run[end - 1]) || run[end - 1] == '-')) end--;
-        if (end >= 4 && run.AsSpan(end - 3, 3).Equals("and", StringComparison.OrdinalIgnoreCase) &&
-            (char.IsWhiteSpace(run[end - 4]) || run[end - 4] == '-'))
-        {
-            end -= 3;
-            while (end > 0 && (char.IsWhiteSpace(run[end - 1]) || run[end - 1] == '-')) end--;
-        }
-        return end;
     }
 
     /// <summary>

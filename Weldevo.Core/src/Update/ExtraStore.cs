@@ -127,9 +127,11 @@ public sealed class ExtraStore(string root, Action<string>? log = null)
         // current one are versions of this artifact, and the current one is kept by a
         // case-insensitive name compare.
         foreach (var dir in Directory.GetDirectories(Root, $"{extra.Name}-*"))
-            if (Path.GetFileName(dir).Length == keep.Length &&
-                !string.Equals(Path.GetFileName(dir), keep, StringComparison.OrdinalIgnoreCase))
+        {
+            var name = Path.GetFileName(dir);
+            if (name.Length == keep.Length && !string.Equals(name, keep, StringComparison.OrdinalIgnoreCase))
                 DeleteDir(dir);
+        }
     }
 
     private void DeleteDir(string dir)
