@@ -46,6 +46,14 @@ public sealed class ModelDownloadTests : IDisposable
     }
 
     [Fact]
+    public async Task NothingLeftToFetchWhenEveryModelIsBundled()
+    {
+        var store = Store(Spec(ModelRoles.Vad, Bytes(1000, 7)) with { Bundled = true });
+
+        await Downloader(store).DownloadAsync(ModelDownloader.DownloadOrder(store.Specs), new DownloadSource("none", "none", s => s.Url), new Progress<DownloadProgress>(), default);
+    }
+
+    [Fact]
     public async Task AWrongFileIsRefusedAndTheNextSourceDeliversIt()
     {
         byte[] asr = Bytes(200_000, 3);
