@@ -9,6 +9,8 @@
  */
 using System.Diagnostics;
 using System.IO;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using Microsoft.Win32;
 using Weldevo.Core.Update;
 
@@ -90,8 +92,13 @@ internal static class UpdateHelper {
         // not satisfy this one.
         string signal = $@"Local\Weldevo.UpdateHealthy.{Guid.NewGuid():N}";
         // The helper creates the event itself before launching, so the new version only has to
-        // open it by name and set it.
-        using var signaled = new EventWaitHandle(false, EventResetMode.ManualReset, signal);
+        // open it by name and set it. An elevated helper starts the new version with the user's
+        // ordinary rights (see Launch), and the default security of an elevated process's event
+        // lets only administrators open it, so signed-in users are allowed to wait on and set it.
+        var access = new EventWaitHandleSecurity();
+        access.AddAccessRule(new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+            EventWaitHandleRights.Synchronize | EventWaitHandleRights.Modify, AccessControlType.Allow));
+        using var signaled = EventWaitHandleAcl.Create(false, EventResetMode.ManualReset, signal, out _, access);
         // The name goes in the handover before the new version starts, so that it can find the event.
         new UpdateHandover(plan.From, plan.To, signal).Write(work);
         Launch(exe, log);
