@@ -19,7 +19,7 @@ public sealed class Paster(IClipboard clipboard, IPasteKeys keys, IStatusSink st
         var sent = keys.SendPaste();
         if (sent != PasteKeyResult.Sent)
         {
-            Fail(sent == PasteKeyResult.TargetElevated ? ErrorKind.TargetElevated : ErrorKind.PasteKeysFailed);
+            Fail(sent == PasteKeyResult.TargetElevated ? ErrorKind.PasteBlockedElevated : ErrorKind.PasteFailed);
             return false;
         }
 
